@@ -1,0 +1,12 @@
+namespace Untitled.Core.Classes
+{
+    class Firewall_Handler
+    {
+
+        public Firewall_Handler()
+        {
+        }
+
+    }
+
+}
