@@ -36,7 +36,7 @@ namespace Untitled.Core.Classes
         private AuthenticationHandler authenticate;
         private UTF8Encoding ascii;
 
-        private String AssemblyLocation = Assembly.GetEntryAssembly().Location.Substring(0, Assembly.GetExecutingAssembly().Location.LastIndexOf("\\"));
+        private String AssemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
         public FileSenderClass(AuthenticationHandler auth)
         {
@@ -292,10 +292,10 @@ namespace Untitled.Core.Classes
                                 if (IsClientAllowed[ipEnd.Address.ToString()])
                                     SocketConnection(socket, ipEnd.Address.ToString());
                                 else
-                                    break;
+                                    continue;
                             }
                             else
-                                break;
+                                continue;
 
                         }
                         catch (Exception)

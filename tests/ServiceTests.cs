@@ -1,0 +1,233 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+using static Tests.RunningService;
+
+namespace Tests
+{
+    public class ServiceTests
+    {
+        const string Master = "master";
+
+        static void SetMasterPassword()
+        {
+            Assert.True(new Untitled.AuthenticationHandler().setAdminPassword(Master));
+        }
+
+        static string MakeFolder(RunningService service, params string[] files)
+        {
+            var folder = Path.Combine(service.WorkFolder, "shared");
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            foreach (var file in files)
+                File.WriteAllText(Path.Combine(folder, file), "bytes of " + file);
+            return folder;
+        }
+
+        static string SignInWithFolder(RunningService service, params string[] files)
+        {
+            var folder = MakeFolder(service, files);
+            SetMasterPassword();
+            Assert.Equal("true\r\n", SignIn("SERIAL1", Master));
+            return folder;
+        }
+
+        [Fact]
+        public void StartCreatesDatabaseListenersAndLog()
+        {
+            using (new RunningService())
+            {
+                using (var db = new SQLiteConnection("Data Source=" + Database))
+                {
+                    db.Open();
+                    var tables = new SQLiteCommand("select name from sqlite_master where type = 'table' order by name", db).ExecuteReader();
+                    var names = new System.Collections.Generic.List<string>();
+                    while (tables.Read())
+                        names.Add(tables.GetString(0));
+                    Assert.Equal(new[] { "tbAdmin", "tbDeviceStatus", "tbUser" }, names);
+                }
+                var log = File.ReadAllText(Log);
+                Assert.Contains("Starting Server", log);
+                Assert.Contains("Server Is Running", log);
+            }
+        }
+
+        [Fact]
+        public void SignInWithoutMasterPasswordGetsMinus4()
+        {
+            using (new RunningService())
+            using (var socket = Connect(8002))
+            {
+                Send(socket, "SERIAL1;Phone");
+                Assert.Equal("-4\r\n", ReadUntil(socket, "\r\n"));
+            }
+        }
+
+        [Fact]
+        public void SignInWithMasterPasswordRegistersAnAllowedAdmin()
+        {
+            using (new RunningService())
+            {
+                SetMasterPassword();
+                using (var first = Connect(8002))
+                {
+                    Send(first, "SERIAL1;Phone");
+                    Assert.Equal("-1\r\n", ReadUntil(first, "\r\n"));
+                }
+                using (var second = Connect(8002))
+                {
+                    Send(second, "wrong");
+                    Assert.Equal("false\r\n", ReadUntil(second, "\r\n"));
+                    Send(second, Master);
+                    Assert.Equal("true\r\n", ReadUntil(second, "\r\n"));
+                }
+                Assert.Equal("-3", new Untitled.AuthenticationHandler().getDeviceStatus("SERIAL1"));
+                Thread.Sleep(1500);
+                Assert.Equal("-3\r\n", SignIn("SERIAL1", Master));
+            }
+        }
+
+        [Fact]
+        public void BlockedDeviceGetsMinus2AndFalse()
+        {
+            using (new RunningService())
+            {
+                SetMasterPassword();
+                new Untitled.AuthenticationHandler().RegisterDevice("SERIAL2", 0);
+                using (var socket = Connect(8002))
+                {
+                    Send(socket, "SERIAL2;Phone");
+                    Assert.Equal("-2\r\nfalse\r\n", ReadUntil(socket, "false\r\n"));
+                }
+            }
+        }
+
+        [Fact]
+        public void SignedInDeviceBrowsesDrivesAndFolders()
+        {
+            using (var service = new RunningService())
+            {
+                var folder = SignInWithFolder(service, "a.txt");
+                using (var socket = Connect(8000))
+                {
+                    Send(socket, "1");
+                    Assert.StartsWith("/\n", ReadUntil(socket, "-\n"));
+                    Send(socket, folder);
+                    var listing = ReadUntil(socket, "\n-\n");
+                    Assert.Contains(Path.Combine(folder, "a.txt") + "\n", listing);
+                    Assert.Contains("sub\\\n", listing);
+                }
+            }
+        }
+
+        [Fact]
+        public void DeviceThatHasNotSignedInDoesNotStopBrowsing()
+        {
+            using (var service = new RunningService())
+            {
+                var folder = MakeFolder(service, "a.txt");
+                SetMasterPassword();
+                using (var stranger = Connect(8000))
+                {
+                    Send(stranger, folder);
+                    Thread.Sleep(500);
+                    Assert.Equal(0, stranger.Available);
+                }
+                Assert.Equal("true\r\n", SignIn("SERIAL1", Master));
+                using (var socket = Connect(8000))
+                {
+                    Send(socket, folder);
+                    Assert.Contains("a.txt", ReadUntil(socket, "\n-\n"));
+                }
+            }
+        }
+
+        [Fact]
+        public void SignedInDeviceFetchesAFile()
+        {
+            using (var service = new RunningService())
+            {
+                var folder = SignInWithFolder(service, "a.txt");
+                using (var socket = Connect(8000))
+                {
+                    Send(socket, "d;" + Path.Combine(folder, "a.txt"));
+                    Assert.Equal("0;a.txt;14;bytes of a.txt", Encoding.UTF8.GetString(ReadToEnd(socket)));
+                }
+            }
+        }
+
+        [Fact]
+        public void SignedInDeviceFetchesAFolderOverPort8001()
+        {
+            using (var service = new RunningService())
+            {
+                var folder = SignInWithFolder(service, "a.txt", "b.txt");
+                using (var socket = Connect(8000))
+                {
+                    Send(socket, "d;" + folder);
+                    Assert.Equal("1;", ReadUntil(socket, ";"));
+                    var received = Enumerable.Range(0, 2).Select(i =>
+                    {
+                        // A device reads as many bytes as the header gives; these end in ".txt".
+                        using (var file = Connect(8001))
+                            return ReadUntil(file, ".txt");
+                    }).OrderBy(s => s).ToArray();
+                    Assert.Equal("shared;\r\na.txt;14;2;\r\nbytes of a.txt", received[0]);
+                    Assert.Equal("shared;\r\nb.txt;14;2;\r\nbytes of b.txt", received[1]);
+                }
+            }
+        }
+
+        [Fact]
+        public void StreamRequestServesTheFileOverHttp()
+        {
+            using (var service = new RunningService())
+            {
+                var folder = SignInWithFolder(service, "song.mp3");
+                using (var socket = Connect(8000))
+                {
+                    Send(socket, "st;" + Path.Combine(folder, "song.mp3"));
+                    var answer = ReadUntil(socket, "\r\n8081\r\n");
+                    Assert.Equal("1\r\n8081\r\n", answer);
+                    for (var tries = 0; ; tries++)
+                    {
+                        try
+                        {
+                            Assert.Equal("bytes of song.mp3", new WebClient().DownloadString("http://127.0.0.1:8081/"));
+                            break;
+                        }
+                        catch (WebException) when (tries < 50)
+                        {
+                            Thread.Sleep(200);
+                        }
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void FilesSentOnPort8003LandUnderDeviceAndFolder()
+        {
+            using (var service = new RunningService())
+            using (var socket = Connect(8003))
+            {
+                foreach (var content in new[] { "first", "second" })
+                {
+                    Send(socket, "Music;a.txt;" + content.Length + ";2;0;Phone");
+                    Thread.Sleep(300);
+                    Send(socket, content);
+                    Thread.Sleep(300);
+                }
+                Thread.Sleep(500);
+                var landed = Path.Combine(service.WorkFolder, "Phone", "Music");
+                Assert.Equal("first", File.ReadAllText(Path.Combine(landed, "a.txt")));
+                Assert.Equal("second", File.ReadAllText(Path.Combine(landed, "a(00).txt")));
+            }
+        }
+    }
+}
