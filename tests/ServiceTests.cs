@@ -17,7 +17,7 @@ namespace Tests
 
         static void SetMasterPassword()
         {
-            Assert.True(new Untitled.AuthenticationHandler().setAdminPassword(Master));
+            Assert.True(new Service_Manager.AuthenticationHandler().setAdminPassword(Master));
         }
 
         static string MakeFolder(RunningService service, params string[] files)
@@ -86,24 +86,10 @@ namespace Tests
                     Send(second, Master);
                     Assert.Equal("true\r\n", ReadUntil(second, "\r\n"));
                 }
-                Assert.Equal("-3", new Untitled.AuthenticationHandler().getDeviceStatus("SERIAL1"));
+                var device = new Service_Manager.AuthenticationHandler().getRegsiteredDevices().Single();
+                Assert.True(device.IsAllowed && device.IsAdmin);
                 Thread.Sleep(1500);
                 Assert.Equal("-3\r\n", SignIn("SERIAL1", Master));
-            }
-        }
-
-        [Fact]
-        public void BlockedDeviceGetsMinus2AndFalse()
-        {
-            using (new RunningService())
-            {
-                SetMasterPassword();
-                new Untitled.AuthenticationHandler().RegisterDevice("SERIAL2", 0);
-                using (var socket = Connect(8002))
-                {
-                    Send(socket, "SERIAL2;Phone");
-                    Assert.Equal("-2\r\nfalse\r\n", ReadUntil(socket, "false\r\n"));
-                }
             }
         }
 

@@ -3,6 +3,7 @@ namespace Service_Manager
     #region Using Directives
 
     using System.Windows;
+    using Service_Manager.Properties;
 
     #endregion
 

@@ -11,7 +11,8 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
+using Service_Manager.Properties;
 using NetFwTypeLib;
 
 #endregion

@@ -147,6 +147,17 @@ namespace NetFwTypeLib
 		}
 
 	/// <summary>
+	/// The Windows Firewall manager, created from the HNetCfg.FwMgr class. No member of it is called.
+	/// </summary>
+	[Guid("F7898AF5-CAC4-4632-A2EC-DA06E5111AF2")]
+	[ComImport]
+	[InterfaceType(ComInterfaceType.InterfaceIsDual)]
+	[TypeIdentifier]
+	public interface INetFwMgr
+	{
+	}
+
+	/// <summary>
 	/// The primary interface used to access the computers firewall policy.
 	/// </summary>
 	[Guid("98325047-C671-4174-8D81-DEFCD3F03186")]

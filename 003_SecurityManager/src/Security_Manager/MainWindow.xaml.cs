@@ -4,11 +4,10 @@ using System.Windows.Controls;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Microsoft.Win32;
-using ProgramsAndFeatures.Classes.EnumsAndTags;
+using static ProgramsAndFeatures.Classes.EnumsAndTags;
 using System.Diagnostics;
 using System.IO;
 
-using Droid_Manager.Classes;
 
 
 namespace Security_Manager
