@@ -22,15 +22,22 @@ namespace Tests
         public readonly string WorkFolder = Path.Combine(Path.GetTempPath(), "dsm-" + Guid.NewGuid().ToString("N"));
         readonly Process host;
 
-        public RunningService()
+        /// <param name="withoutJava">Starts the service with no JAVA_HOME and no Java on its PATH.</param>
+        public RunningService(bool withoutJava = false)
         {
             File.Delete(Database);
             File.Delete(Log);
             Directory.CreateDirectory(WorkFolder);
             var exe = typeof(Untitled.Service1).Assembly.Location;
-            host = Process.Start(new ProcessStartInfo("mono",
+            var start = new ProcessStartInfo("/usr/bin/mono",
                 "/usr/lib/mono/4.5/mono-service.exe -l:\"" + Path.Combine(WorkFolder, "lock") + "\" -d:\"" + WorkFolder + "\" \"" + exe + "\"")
-            { UseShellExecute = false });
+            { UseShellExecute = false };
+            if (withoutJava)
+            {
+                start.EnvironmentVariables.Remove("JAVA_HOME");
+                start.EnvironmentVariables["PATH"] = WorkFolder;
+            }
+            host = Process.Start(start);
             var until = DateTime.Now.AddSeconds(30);
             while (!Ports.All(IsListening))
             {

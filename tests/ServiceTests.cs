@@ -197,6 +197,20 @@ namespace Tests
         }
 
         [Fact]
+        public void StreamRequestWithoutJavaSaysSo()
+        {
+            using (var service = new RunningService(withoutJava: true))
+            {
+                var folder = SignInWithFolder(service, "song.mp3");
+                using (var socket = Connect(8000))
+                {
+                    Send(socket, "st;" + Path.Combine(folder, "song.mp3"));
+                    Assert.Equal("Java not installed\r\n", ReadUntil(socket, "\r\n"));
+                }
+            }
+        }
+
+        [Fact]
         public void FilesSentOnPort8003LandUnderDeviceAndFolder()
         {
             using (var service = new RunningService())
