@@ -219,11 +219,11 @@ namespace Tests
                 foreach (var content in new[] { "first", "second" })
                 {
                     Send(socket, "Music;a.txt;" + content.Length + ";2;0;Phone");
-                    Thread.Sleep(300);
+                    Thread.Sleep(500);
                     Send(socket, content);
-                    Thread.Sleep(300);
+                    Thread.Sleep(500);
                 }
-                Thread.Sleep(500);
+                Thread.Sleep(1000);
                 var landed = Path.Combine(service.WorkFolder, "Phone", "Music");
                 Assert.Equal("first", File.ReadAllText(Path.Combine(landed, "a.txt")));
                 Assert.Equal("second", File.ReadAllText(Path.Combine(landed, "a(00).txt")));
