@@ -89,6 +89,19 @@ namespace Tests
             return all.ToArray();
         }
 
+        /// <summary>Whether the peer closes the connection, with or without a reset, and sends nothing.</summary>
+        public static bool ClosedUnanswered(Socket socket)
+        {
+            try
+            {
+                return socket.Receive(new byte[16]) == 0;
+            }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                return true;
+            }
+        }
+
         /// <summary>Signs a new device in with a password on port 8002, as a device does.</summary>
         public static string SignIn(string serial, string password)
         {

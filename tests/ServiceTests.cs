@@ -61,10 +61,15 @@ namespace Tests
         public void SignInWithoutMasterPasswordGetsMinus4()
         {
             using (new RunningService())
-            using (var socket = Connect(8002))
             {
-                Send(socket, "SERIAL1;Phone");
-                Assert.Equal("-4\r\n", ReadUntil(socket, "\r\n"));
+                // A device that sends its serial too late is dropped; the next one is still answered.
+                using (var slow = Connect(8002))
+                    Assert.True(ClosedUnanswered(slow));
+                using (var socket = Connect(8002))
+                {
+                    Send(socket, "SERIAL1;Phone");
+                    Assert.Equal("-4\r\n", ReadUntil(socket, "\r\n"));
+                }
             }
         }
 
@@ -78,6 +83,15 @@ namespace Tests
                 {
                     Send(first, "SERIAL1;Phone");
                     Assert.Equal("-1\r\n", ReadUntil(first, "\r\n"));
+                }
+                // Another device that connects meanwhile is not taken for the one giving its password.
+                using (var other = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    other.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+                    other.Connect("127.0.0.1", 8002);
+                    other.ReceiveTimeout = 15000;
+                    Send(other, "SERIAL2;Phone");
+                    Assert.True(ClosedUnanswered(other));
                 }
                 using (var second = Connect(8002))
                 {
@@ -121,8 +135,7 @@ namespace Tests
                 using (var stranger = Connect(8000))
                 {
                     Send(stranger, folder);
-                    Thread.Sleep(500);
-                    Assert.Equal(0, stranger.Available);
+                    Assert.True(ClosedUnanswered(stranger));
                 }
                 Assert.Equal("true\r\n", SignIn("SERIAL1", Master));
                 using (var socket = Connect(8000))
@@ -165,6 +178,33 @@ namespace Tests
                     }).OrderBy(s => s).ToArray();
                     Assert.Equal("shared;\r\na.txt;14;2;\r\nbytes of a.txt", received[0]);
                     Assert.Equal("shared;\r\nb.txt;14;2;\r\nbytes of b.txt", received[1]);
+                }
+            }
+        }
+
+        [Fact]
+        public void SignedInDeviceFetchesAFolderFileOver2GB()
+        {
+            using (var service = new RunningService())
+            {
+                var folder = SignInWithFolder(service);
+                const long size = (1L << 31) + 10;
+                using (var big = File.Create(Path.Combine(folder, "big.bin")))
+                    big.SetLength(size);
+                using (var socket = Connect(8000))
+                {
+                    Send(socket, "d;" + folder);
+                    Assert.Equal("1;", ReadUntil(socket, ";"));
+                    using (var file = Connect(8001))
+                    {
+                        Assert.Equal("shared;\r\nbig.bin;" + size + ";1;\r\n", ReadUntil(file, ";1;\r\n"));
+                        long received = 0;
+                        var buffer = new byte[1 << 20];
+                        int read;
+                        while ((read = file.Receive(buffer)) > 0)
+                            received += read;
+                        Assert.Equal(size, received);
+                    }
                 }
             }
         }
@@ -216,13 +256,12 @@ namespace Tests
             using (var service = new RunningService())
             using (var socket = Connect(8003))
             {
-                foreach (var content in new[] { "first", "second" })
-                {
-                    Send(socket, "Music;a.txt;" + content.Length + ";2;0;Phone");
-                    Thread.Sleep(500);
-                    Send(socket, content);
-                    Thread.Sleep(500);
-                }
+                Send(socket, "Music;a.txt;5;2;0;Phone");
+                Thread.Sleep(500);
+                // The first file's bytes and the second file's header can arrive in one read.
+                Send(socket, "first" + "Music;a.txt;6;2;0;Phone");
+                Thread.Sleep(500);
+                Send(socket, "second");
                 Thread.Sleep(1000);
                 var landed = Path.Combine(service.WorkFolder, "Phone", "Music");
                 Assert.Equal("first", File.ReadAllText(Path.Combine(landed, "a.txt")));

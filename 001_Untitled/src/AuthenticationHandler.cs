@@ -58,6 +58,8 @@ namespace Untitled
                 }
 
             }
+            else
+                SecurityFileExist = true;
 
             //Create our sqlite database
             sql = new SQLiteConnection();
@@ -192,6 +194,7 @@ namespace Untitled
             reader = com.ExecuteReader();
 
             dict_deviceStatuses = new Dictionary<string, bool>();
+            AdminDeviceSerial = "-1";
 
             while (reader.Read())
             {
@@ -200,7 +203,8 @@ namespace Untitled
                 if (!dict_deviceStatuses.ContainsKey(reader.GetString(0)))
                     dict_deviceStatuses.Add(reader.GetString(0), reader.GetInt32(1) == 1 ? true : false);
 
-                AdminDeviceSerial = reader.GetInt32(2) == 1 ? reader.GetString(0) : "-1";
+                if (reader.GetInt32(2) == 1)
+                    AdminDeviceSerial = reader.GetString(0);
 
             }
 
@@ -298,7 +302,7 @@ namespace Untitled
 
                 com.CommandText = "insert into tbAdmin (_id, MasterPassword) values (1, @MasterPassword)";
                 com.Parameters.Clear();
-                com.Parameters.AddWithValue("@MasterPassword", Password);
+                com.Parameters.AddWithValue("@MasterPassword", PasswordHash.Create(Password));
                 com.ExecuteNonQuery();
                 com.Parameters.Clear();
 

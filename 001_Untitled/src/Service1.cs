@@ -64,11 +64,11 @@ namespace Untitled
             // Stop listening for incoming connections.
             try
             {
-                fileSender.SecurityListener.Stop();
-                fileSender.ServerListener.Stop();
-                fileSender.tcp.Stop();
-                fileSender.TcpFolderTransfer.Stop();
-                fileReceiver.Receiver.Stop();
+                fileSender?.SecurityListener?.Stop();
+                fileSender?.ServerListener?.Stop();
+                fileSender?.tcp?.Stop();
+                fileSender?.TcpFolderTransfer?.Stop();
+                fileReceiver?.Receiver?.Stop();
             }
             catch (Exception) { 
             }

@@ -82,6 +82,9 @@ namespace Untitled.Core.Classes
                     isMedia = allFileInfo[4];
                     deviceName = allFileInfo[5];
 
+                    EnsureInsideWorkFolder(deviceName, receivedFileName);
+                    EnsureInsideWorkFolder(deviceName, receivedFileName, receivedRelativeFolder);
+
                     if (!Directory.Exists(Path.Combine(deviceName, receivedFileName)))
                     {
 
@@ -89,7 +92,7 @@ namespace Untitled.Core.Classes
 
                     }
 
-                    if (File.Exists(Path.Combine(deviceName, receivedFileName, receivedRelativeFolder)))
+                    while (File.Exists(Path.Combine(deviceName, receivedFileName, receivedRelativeFolder)))
                     {
 
                         if (receivedRelativeFolder.LastIndexOf(".") != -1)
@@ -112,7 +115,7 @@ namespace Untitled.Core.Classes
                         
                         Int32 totalReceived = 0;
 
-                        while ((ae = ClientSocket.Receive(receivedBytes)) > 0)
+                        while ((ae = ClientSocket.Receive(receivedBytes, Math.Min(receivedBytes.Length, Int32.Parse(receivedFileSize) - totalReceived), SocketFlags.None)) > 0)
                         {
 
                             totalReceived += ae;
@@ -138,6 +141,26 @@ namespace Untitled.Core.Classes
             catch (Exception)
             {
             }
+            finally
+            {
+
+                ClientSocket.Close();
+
+            }
+
+        }
+
+        /// <summary>
+        /// Throws unless the path of Parts lies inside the folder the service runs in.
+        /// </summary>
+        private static void EnsureInsideWorkFolder(params String[] Parts)
+        {
+
+            String folder = Path.GetFullPath(".").TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            String path = Path.GetFullPath(Path.Combine(Parts));
+
+            if (!path.StartsWith(folder))
+                throw new IOException("Path outside the service's folder: " + path);
 
         }
 

@@ -87,6 +87,8 @@ namespace Untitled.Core.Classes
 
 
                         Socket sock1 = ServerListener.AcceptSocket();
+                        try
+                        {
                         sock1.ReceiveTimeout = 500;
                         IPEndPoint ipEnd1 = (IPEndPoint)sock1.RemoteEndPoint;
 
@@ -126,9 +128,18 @@ namespace Untitled.Core.Classes
                             else if (isallowed == "-1")
                             {
 
-                                sock1.Disconnect(true);
+                                sock1.Close();
 
                                 sock1 = ServerListener.AcceptSocket();
+
+                                while (!((IPEndPoint)sock1.RemoteEndPoint).Address.Equals(ipEnd1.Address))
+                                {
+
+                                    sock1.Close();
+                                    sock1 = ServerListener.AcceptSocket();
+
+                                }
+
                                 bytes = new Byte[100];
 
                                 try
@@ -140,7 +151,7 @@ namespace Untitled.Core.Classes
                                         //Send authentication
                                         String password = ascii.GetString(bytes, 0, recv);
 
-                                        if (password == authenticate.getAdminPassword())
+                                        if (PasswordHash.Verify(password, authenticate.getAdminPassword()))
                                         {
 
                                             try
@@ -153,7 +164,7 @@ namespace Untitled.Core.Classes
                                                     authenticate.RegisterDevice(serialNumber.Split(';')[0], 1, 1);
 
                                                     authenticate.ReadRegisteredDevicesStatus();
-                                                    DeviceSerials.Add(ipEnd1.Address.ToString(), serialNumber.Split(';')[0]);
+                                                    DeviceSerials[ipEnd1.Address.ToString()] = serialNumber.Split(';')[0];
 
                                                 }
 
@@ -179,7 +190,7 @@ namespace Untitled.Core.Classes
                                             }
 
                                         }
-                                        else if (password == authenticate.getUserPassword())
+                                        else if (PasswordHash.Verify(password, authenticate.getUserPassword()))
                                         {
 
                                             //You are logging in as a user, without admin power.
@@ -195,7 +206,7 @@ namespace Untitled.Core.Classes
 
                                                     authenticate.ReadRegisteredDevicesStatus();
 
-                                                    DeviceSerials.Add(ipEnd1.Address.ToString(), serialNumber.Split(';')[0]);
+                                                    DeviceSerials[ipEnd1.Address.ToString()] = serialNumber.Split(';')[0];
 
                                                 }
                                                 
@@ -251,8 +262,9 @@ namespace Untitled.Core.Classes
                                     }
 
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
+                                    log.WriteLog("AUTHENTICATION ERROR", ex.Message);
                                 }
 
                             }
@@ -267,6 +279,19 @@ namespace Untitled.Core.Classes
                                 sock1.Send(ascii.GetBytes("false\r\n"));
 
                             }
+
+                        }
+                        }
+                        catch (Exception ex)
+                        {
+
+                            log.WriteLog("AUTHENTICATION ERROR", ex.Message);
+
+                        }
+                        finally
+                        {
+
+                            sock1.Close();
 
                         }
 
@@ -292,10 +317,10 @@ namespace Untitled.Core.Classes
                                 if (IsClientAllowed[ipEnd.Address.ToString()])
                                     SocketConnection(socket, ipEnd.Address.ToString());
                                 else
-                                    continue;
+                                    socket.Close();
                             }
                             else
-                                continue;
+                                socket.Close();
 
                         }
                         catch (Exception)
@@ -454,7 +479,7 @@ namespace Untitled.Core.Classes
                                     catch (Exception ex)
                                     {
 
-                                        StreamWriter f = new StreamWriter(@"D:\1.txt");
+                                        StreamWriter f = new StreamWriter(Path.Combine(Path.GetDirectoryName(log.Path_LogFile), "1.txt"));
 
                                         try
                                         {
@@ -524,11 +549,8 @@ namespace Untitled.Core.Classes
                                                 Thread.Sleep(TimeSpan.FromSeconds(1));
 
 
-                                                SocketAsyncEventArgs a1 = new SocketAsyncEventArgs();
-                                                a1.SetBuffer(File.ReadAllBytes(fileInfo.FullName), 0, int.Parse(fileInfo.Length.ToString()));
-                                                a1.Completed += new EventHandler<SocketAsyncEventArgs>(e_Completed);
-                                                a1.AcceptSocket = ae;
-                                                ae.SendAsync(a1);
+                                                using (NetworkStream stream = new NetworkStream(ae, true))
+                                                    file1.CopyTo(stream);
 
                                             }
 
@@ -548,7 +570,7 @@ namespace Untitled.Core.Classes
                                         //Send file in the current client request
                                         FileInfo info = new FileInfo(str.Replace("d;", ""));
 
-                                        ClientSocket.Send(ascii.GetBytes(Encoding.UTF8.GetString(Encoding.Default.GetBytes(info.Name)) + ";" + info.Length.ToString() + ";"));
+                                        ClientSocket.Send(ascii.GetBytes(info.Name + ";" + info.Length.ToString() + ";"));
 
                                         Int64 fileSize = new FileInfo(str.Replace("d;", "")).Length;
                                         log.WriteLog("FileSending", "File information: " + info.Name + ":" + fileSize);
@@ -558,7 +580,7 @@ namespace Untitled.Core.Classes
                                         using (FileStream file1 = new FileStream(str.Replace("d;", ""), FileMode.Open, FileAccess.Read, FileShare.Read))
                                         {
 
-                                            ClientSocket.SendFile(str.Replace("d;", ""));
+                                            file1.CopyTo(new NetworkStream(ClientSocket));
 
                                         }
 
@@ -646,15 +668,13 @@ namespace Untitled.Core.Classes
                 {
                     log.WriteLog("Main Loop Error", ex.Message);
                 }
+                finally
+                {
+                    ClientSocket.Close();
+                }
 
             }).Start();
 
-
-        }
-
-        void e_Completed(object sender, SocketAsyncEventArgs e)
-        {
-            e.AcceptSocket.Disconnect(true);
 
         }
 
