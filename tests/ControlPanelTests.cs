@@ -16,6 +16,14 @@ namespace Tests
             return new AuthenticationHandler();
         }
 
+        /// <summary>dsync.s3db holds a hash that the service accepts the password for, not the password.</summary>
+        static void AssertStoredAs(string password, string stored)
+        {
+            var verify = typeof(Untitled.Service1).Assembly.GetType("Untitled.PasswordHash").GetMethod("Verify");
+            Assert.NotEqual(password, stored);
+            Assert.True((bool)verify.Invoke(null, new object[] { password, stored }));
+        }
+
         [Fact]
         public void PasswordsAreSetOnceThenChanged()
         {
@@ -23,11 +31,11 @@ namespace Tests
             Assert.True(handler.setAdminPassword("one"));
             Assert.False(handler.setAdminPassword("two"));
             Assert.True(handler.ChangeAdminPassword("three"));
-            Assert.Equal("three", handler.getAdminPassword());
+            AssertStoredAs("three", handler.getAdminPassword());
             Assert.True(handler.setUserPassword("one"));
             Assert.False(handler.setUserPassword("two"));
             Assert.True(handler.ChangeUserPassword("three"));
-            Assert.Equal("three", handler.getUserPassword());
+            AssertStoredAs("three", handler.getUserPassword());
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Service_Manager.Core;
 using Xunit;
 
@@ -15,13 +16,14 @@ namespace Tests
     {
         /// <summary>
         /// A device's side of the file browser on 127.0.0.1:7000: the listing for any request, the
-        /// file's bytes for "d;path".
+        /// file's bytes for "d;path". A connection gets that many answers; then the next request
+        /// closes it unanswered, or resets it.
         /// </summary>
         sealed class DeviceStandIn : IDisposable
         {
             readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 7000);
 
-            public DeviceStandIn(string listing, byte[] file)
+            public DeviceStandIn(string listing, byte[] file, int answers = int.MaxValue, bool reset = false)
             {
                 listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
@@ -29,13 +31,16 @@ namespace Tests
                 {
                     try
                     {
-                        using (var socket = listener.AcceptSocket())
-                        {
-                            var buffer = new byte[4096];
-                            int read;
-                            while ((read = socket.Receive(buffer)) > 0)
-                                socket.Send(Encoding.UTF8.GetString(buffer, 0, read).StartsWith("d;") ? file : Encoding.UTF8.GetBytes(listing));
-                        }
+                        while (true)
+                            using (var socket = listener.AcceptSocket())
+                            {
+                                var buffer = new byte[4096];
+                                int read, answered = 0;
+                                while ((read = socket.Receive(buffer)) > 0 && answered++ < answers)
+                                    socket.Send(Encoding.UTF8.GetString(buffer, 0, read).StartsWith("d;") ? file : Encoding.UTF8.GetBytes(listing));
+                                if (reset)
+                                    socket.LingerState = new LingerOption(true, 0);
+                            }
                     }
                     catch (SocketException)
                     {
@@ -68,6 +73,34 @@ namespace Tests
         }
 
         [Fact]
+        public void DirectoryMapReadsAListingLongerThanOneRead()
+        {
+            var listing = string.Concat(Enumerable.Range(0, 40000).Select(i => "f" + i + ".txt;/sdcard/f" + i + ".txt;1\n"));
+            using (new DeviceStandIn(listing, null))
+            {
+                var entries = new ObservableCollection<FolderModule>();
+                new FileBrowsingClass("127.0.0.1").GetDirectoryMap(ref entries);
+                Assert.Equal(40000, entries.Count);
+            }
+        }
+
+        [Fact]
+        public void DirectoryMapFailsWhenTheDeviceHasClosedTheConnectionThenConnectsAnew()
+        {
+            using (new DeviceStandIn("a.txt;/sdcard/a.txt;1\n", null, answers: 1))
+            {
+                var browser = new FileBrowsingClass("127.0.0.1");
+                var entries = new ObservableCollection<FolderModule>();
+                browser.GetDirectoryMap(ref entries);
+                var dropped = Task.Run(() => browser.GetDirectoryMap(ref entries));
+                Assert.Equal(0, Task.WaitAny(new Task[] { dropped }, 15000));
+                Assert.IsType<SocketException>(dropped.Exception.InnerException);
+                browser.GetDirectoryMap(ref entries);
+                Assert.Equal("a.txt", entries.Single().Name);
+            }
+        }
+
+        [Fact]
         public void DownloadWritesTheFileIntoTheChosenFolderAndReportsProgress()
         {
             var folder = NewFolder();
@@ -83,6 +116,18 @@ namespace Tests
                 Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(folder, "a.txt")));
                 Assert.Equal(bytes.Length, progress);
                 Assert.True(completed);
+            }
+        }
+
+        [Fact]
+        public void DownloadThatTheDeviceResetsFailsAndLeavesNoFile()
+        {
+            var folder = NewFolder();
+            using (new DeviceStandIn("", null, answers: 0, reset: true))
+            {
+                var module = new FolderModule { Name = "a.txt", Path = "/sdcard/a.txt", FileSize = 10 };
+                Assert.Throws<SocketException>(() => new FileBrowsingClass("127.0.0.1").DownloadFile(module, folder));
+                Assert.False(File.Exists(Path.Combine(folder, "a.txt")));
             }
         }
 

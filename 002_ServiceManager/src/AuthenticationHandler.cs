@@ -85,7 +85,7 @@ namespace Service_Manager
                 sb.Version = 3;
                 sqlConn.ConnectionString = sb.ConnectionString;
                
-                com = new SQLiteCommand();
+                SQLiteCommand com = new SQLiteCommand();
 
                 sqlConn.Open();
 
@@ -127,6 +127,7 @@ namespace Service_Manager
                             DateRegistered = " -- "
                         });
                     }
+                sqlConn.Close();
                 return lstDevices;
             }
             else
@@ -159,7 +160,7 @@ namespace Service_Manager
             {
                 com.CommandText = "insert into tbAdmin (_id, MasterPassword) values (1, @password)";
                 com.Parameters.Clear();
-                com.Parameters.AddWithValue("@password", Password);
+                com.Parameters.AddWithValue("@password", Untitled.PasswordHash.Create(Password));
                 com.ExecuteNonQuery();
                 return true;
             }
@@ -184,7 +185,7 @@ namespace Service_Manager
             {
                 com.CommandText = "insert into tbUser (_id, UserPassword) values (1, @password)";
                 com.Parameters.Clear();
-                com.Parameters.AddWithValue("@password", Password);
+                com.Parameters.AddWithValue("@password", Untitled.PasswordHash.Create(Password));
                 com.ExecuteNonQuery();
                 return true;
             }
@@ -237,7 +238,7 @@ namespace Service_Manager
                 }
                 com.CommandText = "update tbUser set UserPassword  = @password";
                 com.Parameters.Clear();
-                com.Parameters.AddWithValue("@password", newPassword);
+                com.Parameters.AddWithValue("@password", Untitled.PasswordHash.Create(newPassword));
                 com.ExecuteNonQuery();
                 return true;
             }
@@ -312,7 +313,7 @@ namespace Service_Manager
                 }
                 com.CommandText = "update tbAdmin set MasterPassword = @password";
                 com.Parameters.Clear();
-                com.Parameters.AddWithValue("@password", NewPassword);
+                com.Parameters.AddWithValue("@password", Untitled.PasswordHash.Create(NewPassword));
                 com.ExecuteNonQuery();
                 return true;
             }

@@ -151,6 +151,8 @@ namespace Service_Manager
              ThreadPool.QueueUserWorkItem(
                 (obj) =>
                 {
+                    try
+                    {
                     if (this.authentication == null)
                     {
                         this.authentication = new AuthenticationHandler();
@@ -179,6 +181,12 @@ namespace Service_Manager
                                         this.blkMasterStatus.Foreground = Brushes.Green;
                                         this.blkMasterStatus.FontWeight = FontWeights.Bold;
                                     }));
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        // An exception that leaves a pool work item would end the program.
+                        MessageBox.Show(ex.ToString(), "Database error");
                     }
 
                 });
@@ -662,6 +670,8 @@ namespace Service_Manager
                 ThreadPool.QueueUserWorkItem(
                 (obj) =>
                 {
+                    try
+                    {
                     if (this.authentication == null)
                     {
                         this.authentication = new AuthenticationHandler();
@@ -693,6 +703,13 @@ namespace Service_Manager
                             this.blkMasterStatus.FontWeight = FontWeights.Bold;
                         }));
                     }
+                    }
+                    catch (Exception ex)
+                    {
+                        // An exception that leaves a pool work item would end the program.
+                        MessageBox.Show(ex.ToString(), "Database error");
+                        return;
+                    }
 
                     try
                     {
@@ -701,6 +718,7 @@ namespace Service_Manager
                         // missing. The Change buttons are not touched.
                         bool UserPasswordIsSet = this.authentication.getUserPassword() == "-1" ? true : false;
                         bool MasterPasswordIsSet = this.authentication.getAdminPassword() == "-1" ? true : false;
+                        IEnumerable devices = this.authentication.getRegsiteredDevices();
 
                         this.Dispatcher.BeginInvoke(
                            new Action(
@@ -708,9 +726,9 @@ namespace Service_Manager
                          {
                              this.ribBtnSetUserPassword.IsEnabled = UserPasswordIsSet;
                              this.ribBtnSetMasterPassword.IsEnabled = MasterPasswordIsSet;
-                             // This call runs on the UI thread when the callback executes, not
-                             // inside the surrounding try.
-                             this.lstConnectedDevices.ItemsSource = (IEnumerable)this.authentication.getRegsiteredDevices();
+                             // The devices were read above, inside the try; this callback only
+                             // shows them on the UI thread.
+                             this.lstConnectedDevices.ItemsSource = devices;
                          }));
                     }
                     catch (Exception ex)

@@ -41,6 +41,7 @@ namespace Service_Manager
 
                     CleanUp("CHANGEME");
                 }
+                File.Delete(FirstKeyPath);
             }
         }
 
@@ -54,6 +55,7 @@ namespace Service_Manager
 
                 CleanUp("CHANGEME");
             }
+            File.Delete(FirstKeyPath);
         }
         #region PublicMethods
         public string ReadConfigFile(string sSecretKey)
@@ -61,6 +63,8 @@ namespace Service_Manager
             try
             {
                 var sTemp = string.Empty;
+                // A copy of the caller's key, so that CleanUp below wipes this one and not theirs.
+                sSecretKey = string.Copy(sSecretKey);
                 DecryptFile(SecondEncryptedKeyPath, SecondKeyPath, sSecretKey);
                 using (var fConfigStream = new FileStream(SecondKeyPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (var sConfigReader = new StreamReader(fConfigStream))
@@ -69,6 +73,7 @@ namespace Service_Manager
 
                     CleanUp(sSecretKey);
                 }
+                File.Delete(SecondKeyPath);
                 return sTemp;
             }
             catch (Exception ex)
@@ -82,6 +87,9 @@ namespace Service_Manager
         #region HelperMethods
         private void CleanUp(string Key)
         {
+            // An interned string is every use of that literal: zeroing it would change them all.
+            if ((object)string.IsInterned(Key) == Key)
+                return;
             GCHandle pinnedKey = GCHandle.Alloc(Key, GCHandleType.Pinned);
             ZeroMemory(pinnedKey.AddrOfPinnedObject(), (Key.Length * 2));
             pinnedKey.Free();
@@ -89,9 +97,9 @@ namespace Service_Manager
 
         internal string GenerateKey()
         {
-            //Generate Key Must Be 8 Cahracters long
+            //Generate Key Must Be 8 Cahracters long, printable ASCII, so that it is read back as written
             DESCryptoServiceProvider desKeyGenerator = (DESCryptoServiceProvider)DES.Create();
-            return System.Text.Encoding.ASCII.GetString(desKeyGenerator.Key);
+            return new string(Array.ConvertAll(desKeyGenerator.Key, b => (char)('!' + b % 94)));
         }
 
         internal void EncryptFile(string sInputFilename, string sOutputFilename, string sKey)
@@ -137,6 +145,7 @@ namespace Service_Manager
             catch (Exception ex)
             {
                 var exceptionMessage = ex.Message;
+                throw;
             }
         }
         #endregion //End Of Helper Methods

@@ -33,6 +33,9 @@ namespace Service_Manager.Core
             {
                 if (ClientSocket == null || !ClientSocket.Connected)
                 {
+                    // A socket that was connected once can't connect again.
+                    ClientSocket.Close();
+                    ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     ClientSocket.Connect(ClientIP, 7000);
                 }
             }
@@ -74,6 +77,9 @@ namespace Service_Manager.Core
                 }
                 catch (Exception)
                 {
+                    fileToWrite.Close();
+                    System.IO.File.Delete(fileToBeDownloaded);
+                    throw;
                 }
             }
 
@@ -109,14 +115,24 @@ namespace Service_Manager.Core
             List<string> fileLines = new List<string>();
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1));
             ClientSocket.ReceiveTimeout = 3000;
-            while (received == 0)
+            // The listing has no end mark: it has ended when no more of it comes for half a second.
+            System.IO.MemoryStream listing = new System.IO.MemoryStream();
+            do
             {
                 received = ClientSocket.Receive(readBuffer);
-                System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(500));
+                listing.Write(readBuffer, 0, received);
+            }
+            while (received > 0 && ClientSocket.Poll(500000, SelectMode.SelectRead));
+            if (received == 0)
+            {
+                // The device closed the connection: the next request connects anew.
+                ClientSocket.Close();
+                if (listing.Length == 0)
+                    throw new SocketException((int)SocketError.ConnectionReset);
             }
 
             
-            receivedText += Encoding.UTF8.GetString(readBuffer, 0, received);
+            receivedText += Encoding.UTF8.GetString(listing.ToArray());
 
             System.IO.StringReader reader = new System.IO.StringReader(receivedText);
 
