@@ -94,9 +94,9 @@ namespace Security_Manager
         private string CheckStartUp()
         {
 
-            // Registry.GetValue takes a full path starting with the hive name, which the opened
-            // key's Name supplies.
-            return Registry.GetValue(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").Name,
+            // Registry.GetValue takes a full path starting with the hive name, and opens and closes
+            // the key itself.
+            return Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Windows\CurrentVersion\Run",
                                                                              AppName, "-1").ToString();
         }
 
@@ -227,12 +227,15 @@ Each and every area holds quite an impressive array of options that makes almost
 
             if (key != null)
             {
-                foreach (string s in key.GetSubKeyNames().Select(keyName => key.OpenSubKey(keyName)).Select(subkey => subkey.GetValue("DisplayName") as string))
+                foreach (string s in key.GetSubKeyNames().Select(keyName => key.OpenSubKey(keyName)).Select(subkey => { using (subkey) return subkey.GetValue("DisplayName") as string; }))
                 {
                     displayName = s;
 
                     if (displayName != null && displayName.Contains(c_name))
+                    {
+                        key.Close();
                         return true;
+                    }
                 }
                 key.Close();
             }
@@ -245,12 +248,15 @@ Each and every area holds quite an impressive array of options that makes almost
 
             if (key != null)
             {
-                foreach (string s in key.GetSubKeyNames().Select(keyName => key.OpenSubKey(keyName)).Select(subkey => subkey.GetValue("DisplayName") as string))
+                foreach (string s in key.GetSubKeyNames().Select(keyName => key.OpenSubKey(keyName)).Select(subkey => { using (subkey) return subkey.GetValue("DisplayName") as string; }))
                 {
                     displayName = s;
 
                     if (displayName != null && displayName.Contains(c_name))
+                    {
+                        key.Close();
                         return true;
+                    }
                 }
                 key.Close();
             }

@@ -49,8 +49,10 @@ namespace Security_Manager
                     .Select(keyName => key.OpenSubKey(keyName)))
                 {
                     displayName = subkey.GetValue("DisplayName") as string;
+                    subkey.Close();
                     if (displayName != null && displayName.Contains(Name))
                     {
+                        key.Close();
                         return true;
                     }
                 }
@@ -66,8 +68,10 @@ namespace Security_Manager
                     .Select(keyName => key.OpenSubKey(keyName)))
                 {
                     displayName = subkey.GetValue("DisplayName") as string;
+                    subkey.Close();
                     if (displayName != null && displayName.Contains(Name))
                     {
+                        key.Close();
                         return true;
                     }
                 }
@@ -102,7 +106,8 @@ namespace Security_Manager
             // This holds the installed check, not a startup setting. It drives the install,
             // startup and firewall buttons.
             var onStartup = CheckInstalled(app.AppName);
-            var Allowed = securityhandler.isAllowedThroughFirewall(app.AppName);
+            // Message Center's firewall rule is named "Droid Manager Service", as Refresh reads it.
+            var Allowed = securityhandler.isAllowedThroughFirewall(app.Program_Title == Programs.MessageCenter ? "Droid Manager Service" : app.AppName);
             var logPath = false;
             var valid = true;
             switch (app.Program_Title)
@@ -236,12 +241,12 @@ namespace Security_Manager
             {
                 try
                 {
-                    // Any exception from the launch is caught and dropped, so no message is shown.
+                    // An exception from the launch is shown to the user.
                     Process.Start(app.AppPath);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                 
+                    MessageBox.Show("The program could not be started: " + ex.Message, "Programs and Features", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             else
