@@ -85,7 +85,7 @@ namespace Tests
         }
 
         [Fact]
-        public void DirectoryMapFailsWhenTheDeviceHasClosedTheConnectionThenConnectsAnew()
+        public async Task DirectoryMapFailsWhenTheDeviceHasClosedTheConnectionThenConnectsAnew()
         {
             using (new DeviceStandIn("a.txt;/sdcard/a.txt;1\n", null, answers: 1))
             {
@@ -93,8 +93,8 @@ namespace Tests
                 var entries = new ObservableCollection<FolderModule>();
                 browser.GetDirectoryMap(ref entries);
                 var dropped = Task.Run(() => browser.GetDirectoryMap(ref entries));
-                Assert.Equal(0, Task.WaitAny(new Task[] { dropped }, 15000));
-                Assert.IsType<SocketException>(dropped.Exception.InnerException);
+                Assert.Same(dropped, await Task.WhenAny(dropped, Task.Delay(15000)));
+                await Assert.ThrowsAsync<SocketException>(() => dropped);
                 browser.GetDirectoryMap(ref entries);
                 Assert.Equal("a.txt", entries.Single().Name);
             }
