@@ -34,7 +34,7 @@ namespace Service_Manager.Core
                 if (ClientSocket == null || !ClientSocket.Connected)
                 {
                     // A socket that was connected once can't connect again.
-                    ClientSocket.Close();
+                    ClientSocket?.Close();
                     ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     ClientSocket.Connect(ClientIP, 7000);
                 }
