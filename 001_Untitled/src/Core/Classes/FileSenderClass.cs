@@ -376,46 +376,40 @@ namespace Untitled.Core.Classes
                             log.WriteLog("ClientRequest", "Received client request. Request is: " + str);
 
 
-                            //		if#1
                             int partitionRequest;
                             if (Int32.TryParse(str, out partitionRequest))
                             {
 
                                 log.WriteLog("BrowsingMyComputer", "Getting available HDD partitions");
 
-                                //if#1.1
                                 builder = new StringBuilder();
 
-                                //for#1.1.1
                                 foreach (DriveInfo dr in DriveInfo.GetDrives())
                                 {
 
-                                    //if#1.1.1.1
                                     if (dr.IsReady)
                                     {
 
                                         builder.AppendLine(dr.RootDirectory.FullName);
 
-                                    }// end if 1.1.1.1
+                                    }
 
 
-                                }//end for#1.1.1
+                                }
 
                                 builder.AppendLine("-");
 
-                                //for#1.1.2
                                 foreach (DriveInfo dr in DriveInfo.GetDrives())
                                 {
 
-                                    //if#1.1.2.1
                                     if (dr.IsReady)
                                     {
 
                                         builder.AppendLine(dr.RootDirectory.FullName);
 
-                                    }//end if#1.1.2.1
+                                    }
 
-                                }//end for#1.1.2
+                                }
 
                                 builder.AppendLine("-");
 
@@ -424,7 +418,7 @@ namespace Untitled.Core.Classes
                                 ClientSocket.Send(buffer1);
                                 log.WriteLog("SendingPartitionsList", "Sending complete");
 
-                            }//end if#1
+                            }
                             else
                             {
 
@@ -594,11 +588,9 @@ namespace Untitled.Core.Classes
 
                                 }
 
-                                //		else#1
                                 else
                                 {
 
-                                    //		begin#1.1
                                     StringReader st = new StringReader(str.Replace("d;", ""));
 
                                     list = Directory.EnumerateDirectories(st.ReadLine()).ToList();
@@ -606,7 +598,6 @@ namespace Untitled.Core.Classes
 
                                     builder = new StringBuilder();
 
-                                    //for#1.1.1
                                     foreach (String dr in list)
                                     {
 
@@ -615,17 +606,16 @@ namespace Untitled.Core.Classes
                                         if ((dr1.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
                                             builder.AppendLine(dr);
 
-                                    }//		for#1.1.2
+                                    }
                                     foreach (String dr in list1)
                                     {
 
                                         builder.AppendLine(dr);
 
-                                    }//		end for#1.1.2
+                                    }
 
                                     builder.Append("-");
 
-                                    //		for#1.1.3
                                     foreach (String dr in list)
                                     {
 
@@ -634,13 +624,13 @@ namespace Untitled.Core.Classes
                                         if ((dr1.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
                                             builder.AppendLine(new DirectoryInfo(dr).Name + "\\");
 
-                                    }//		for#1.1.4
+                                    }
                                     foreach (String dr in list1)
                                     {
 
                                         builder.AppendLine(new FileInfo(dr).Name);
 
-                                    }//		end for#1.1.4
+                                    }
 
                                     builder.AppendLine("-");
 
@@ -649,11 +639,11 @@ namespace Untitled.Core.Classes
 
                                     log.WriteLog("FileBrowsing", "Directory Map sent");
 
-                                }// end else#1
+                                }
 
-                            }//end else#1
+                            }
 
-                        }//end while
+                        }
                     }
                     catch (Exception ex)
                     {
