@@ -34,7 +34,7 @@ namespace Untitled.Core.Classes
 
 
         private AuthenticationHandler authenticate;
-        private UTF8Encoding ascii;
+        private UTF8Encoding utf8;
 
         private String AssemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
@@ -71,7 +71,7 @@ namespace Untitled.Core.Classes
                 
                 tcp.Start();
 
-                ascii = new UTF8Encoding();
+                utf8 = new UTF8Encoding();
 
                 TcpFolderTransfer.Start();
 
@@ -99,24 +99,24 @@ namespace Untitled.Core.Classes
                         Byte[] bytes = new Byte[1024];
                         Int32 recv = sock1.Receive(bytes);
 
-                        String serialNumber = ascii.GetString(bytes, 0, recv);
+                        String serialNumber = utf8.GetString(bytes, 0, recv);
 
-                        String isallowed = authenticate.getDeviceStatus(serialNumber.Split(';')[0]);
+                        String deviceStatus = authenticate.getDeviceStatus(serialNumber.Split(';')[0]);
 
                         //Check if admin has been set
                         if (authenticate.getAdminPassword() == "-1")
                         {
 
                             //Send Admin not set
-                            sock1.Send(ascii.GetBytes("-4\r\n"));
+                            sock1.Send(utf8.GetBytes("-4\r\n"));
 
                         }
                         else
                         {
 
-                            sock1.Send(ascii.GetBytes(isallowed + "\r\n"));
+                            sock1.Send(utf8.GetBytes(deviceStatus + "\r\n"));
 
-                            if (isallowed == "-3")
+                            if (deviceStatus == "-3")
                             {
 
                                 if (!IsClientAllowed.ContainsKey(ipEnd1.Address.ToString()))
@@ -125,7 +125,7 @@ namespace Untitled.Core.Classes
                                     IsClientAllowed[ipEnd1.Address.ToString()] = true;
 
                             }
-                            else if (isallowed == "-1")
+                            else if (deviceStatus == "-1")
                             {
 
                                 sock1.Close();
@@ -149,7 +149,7 @@ namespace Untitled.Core.Classes
                                     {
 
                                         //Send authentication
-                                        String password = ascii.GetString(bytes, 0, recv);
+                                        String password = utf8.GetString(bytes, 0, recv);
 
                                         if (PasswordHash.Verify(password, authenticate.getAdminPassword()))
                                         {
@@ -168,7 +168,7 @@ namespace Untitled.Core.Classes
 
                                                 }
 
-                                                sock1.Send(ascii.GetBytes("true\r\n"));
+                                                sock1.Send(utf8.GetBytes("true\r\n"));
 
                                                 Thread.Sleep(TimeSpan.FromSeconds(1));
                                                 sock1.Disconnect(true);
@@ -210,7 +210,7 @@ namespace Untitled.Core.Classes
 
                                                 }
                                                 
-                                                sock1.Send(ascii.GetBytes("true\r\n"));
+                                                sock1.Send(utf8.GetBytes("true\r\n"));
 
                                                 Thread.Sleep(TimeSpan.FromSeconds(1));
                                                 sock1.Disconnect(true);
@@ -246,7 +246,7 @@ namespace Untitled.Core.Classes
                                                 else
                                                     IsClientAllowed[ipEnd1.Address.ToString()] = false;
 
-                                                sock1.Send(ascii.GetBytes("false\r\n"));
+                                                sock1.Send(utf8.GetBytes("false\r\n"));
 
                                             }
                                             catch (Exception ex)
@@ -268,7 +268,7 @@ namespace Untitled.Core.Classes
                                 }
 
                             }
-                            else if (isallowed == "-2")
+                            else if (deviceStatus == "-2")
                             {
 
                                 if (!IsClientAllowed.ContainsKey(ipEnd1.Address.ToString()))
@@ -276,7 +276,7 @@ namespace Untitled.Core.Classes
                                 else
                                     IsClientAllowed[ipEnd1.Address.ToString()] = false;
 
-                                sock1.Send(ascii.GetBytes("false\r\n"));
+                                sock1.Send(utf8.GetBytes("false\r\n"));
 
                             }
 
@@ -336,9 +336,7 @@ namespace Untitled.Core.Classes
             catch (Exception ex)
             {
 
-                String error = ex.Message;
-
-                log.WriteLog("ERROR", error);
+                log.WriteLog("ERROR", ex.Message);
 
             }
 
@@ -366,12 +364,12 @@ namespace Untitled.Core.Classes
                         {
 
                             StringBuilder builder = new StringBuilder();
-                            List<String> list = new List<string>();
+                            List<String> folders = new List<string>();
 
-                            Byte[] fileName = new Byte[2048];
-                            Int32 value = ClientSocket.Receive(fileName);
+                            Byte[] request = new Byte[2048];
+                            Int32 received = ClientSocket.Receive(request);
 
-                            String str = ascii.GetString(fileName, 0, value);
+                            String str = utf8.GetString(request, 0, received);
 
                             log.WriteLog("ClientRequest", "Received client request. Request is: " + str);
 
@@ -413,9 +411,9 @@ namespace Untitled.Core.Classes
 
                                 builder.AppendLine("-");
 
-                                Byte[] buffer1 = ascii.GetBytes(builder.ToString());
+                                Byte[] partitions = utf8.GetBytes(builder.ToString());
                                 log.WriteLog("SendingPartitionList", "Sending available HDD partitions");
-                                ClientSocket.Send(buffer1);
+                                ClientSocket.Send(partitions);
                                 log.WriteLog("SendingPartitionsList", "Sending complete");
 
                             }
@@ -443,9 +441,9 @@ namespace Untitled.Core.Classes
 
                                         log.WriteLog("StreamingMedia", "Streaming to: " + ClientIPAddress + " on port: " + portNumber + " File: " + url);
 
-                                        Process js = Java.RunJar(Path.Combine(AssemblyLocation, "HTTPServer.jar"), new string[] { url, portNumber.ToString() });
+                                        Process streamingServer = Java.RunJar(Path.Combine(AssemblyLocation, "HTTPServer.jar"), new string[] { url, portNumber.ToString() });
 
-                                        if (js == null)
+                                        if (streamingServer == null)
                                         {
 
                                             ClientSocket.Send(Encoding.UTF8.GetBytes("Java not installed\r\n"));
@@ -455,17 +453,17 @@ namespace Untitled.Core.Classes
                                         }
 
                                         if (!RunningStreamingServers.ContainsKey(ClientIPAddress))
-                                            RunningStreamingServers.Add(ClientIPAddress, js);
+                                            RunningStreamingServers.Add(ClientIPAddress, streamingServer);
                                         else
                                         {
 
                                             RunningStreamingServers[ClientIPAddress].Kill();
                                             RunningStreamingServers.Remove(ClientIPAddress);
-                                            RunningStreamingServers.Add(ClientIPAddress, js);
+                                            RunningStreamingServers.Add(ClientIPAddress, streamingServer);
 
                                         }
 
-                                        js.Start();
+                                        streamingServer.Start();
 
                                         ClientSocket.Send(Encoding.UTF8.GetBytes("1\r\n" + portNumber + "\r\n"));
 
@@ -473,21 +471,8 @@ namespace Untitled.Core.Classes
                                     catch (Exception ex)
                                     {
 
-                                        StreamWriter f = new StreamWriter(Path.Combine(Path.GetDirectoryName(log.Path_LogFile), "1.txt"));
-
-                                        try
-                                        {
-
+                                        using (StreamWriter f = new StreamWriter(Path.Combine(Path.GetDirectoryName(log.Path_LogFile), "1.txt")))
                                             f.WriteLine(ex.ToString());
-
-                                        }
-                                        finally
-                                        {
-
-                                            if (f != null)
-                                                f.Dispose();
-
-                                        }
 
                                         ClientSocket.Send(Encoding.UTF8.GetBytes("Error playing media\r\n"));
 
@@ -504,47 +489,47 @@ namespace Untitled.Core.Classes
 
                                         log.WriteLog("FolderSending", "Collecting folder information for: " + str.Replace("d;", ""));
 
-                                        ClientSocket.Send(ascii.GetBytes("1;"));
+                                        ClientSocket.Send(utf8.GetBytes("1;"));
 
                                         List<String> directory = Directory.EnumerateFiles(str.Substring(2), "*.*", SearchOption.AllDirectories).ToList();
 
                                         log.WriteLog("FolderSending", "In: " + str.Replace("d;", "") + " found: " + directory.Count + " file(s)");
 
-                                        foreach (String ss in directory)
+                                        foreach (String filePath in directory)
                                         {
 
-                                            Socket ae = TcpFolderTransfer.AcceptSocket();
+                                            Socket fileSocket = TcpFolderTransfer.AcceptSocket();
 
-                                            log.WriteLog("FolderSending", "Sending file: " + ss);
+                                            log.WriteLog("FolderSending", "Sending file: " + filePath);
 
-                                            using (FileStream file1 = new FileStream(ss, FileMode.Open, FileAccess.Read, FileShare.Read))
+                                            using (FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                                             {
 
-                                                FileInfo fileInfo = new FileInfo(ss);
-                                                Int64 fileSize = new FileInfo(ss).Length;
+                                                FileInfo fileInfo = new FileInfo(filePath);
+                                                Int64 fileSize = fileInfo.Length;
 
-                                                String folderna = fileInfo.Directory.Name;
+                                                String folderName = fileInfo.Directory.Name;
 
                                                 log.WriteLog("FolderSending", "File Information: " + fileInfo.Name + ":" + fileInfo.Directory.Name + ":" + fileSize);
 
-                                                if (!str.EndsWith(folderna))
-                                                    folderna = Path.Combine(new DirectoryInfo(fileInfo.Directory.FullName).Parent.Name, fileInfo.Directory.Name);
+                                                if (!str.EndsWith(folderName))
+                                                    folderName = Path.Combine(fileInfo.Directory.Parent.Name, fileInfo.Directory.Name);
 
-                                                ae.Send(System.Text.Encoding.UTF8.GetBytes(folderna + ";\r\n"));
+                                                fileSocket.Send(Encoding.UTF8.GetBytes(folderName + ";\r\n"));
                                                 Thread.Sleep(TimeSpan.FromMilliseconds(10));
 
                                                 String fileInformation = fileInfo.Name + ";" + fileInfo.Length + ";" +
                                                     directory.Count + ";\r\n";
 
-                                                ae.Send(System.Text.Encoding.UTF8.GetBytes(fileInformation));
+                                                fileSocket.Send(Encoding.UTF8.GetBytes(fileInformation));
 
                                                 log.WriteLog("FolderSending", "Sent file information to Android");
                                                 log.WriteLog("FolderSending", "Sending file to Android");
                                                 Thread.Sleep(TimeSpan.FromSeconds(1));
 
 
-                                                using (NetworkStream stream = new NetworkStream(ae, true))
-                                                    file1.CopyTo(stream);
+                                                using (NetworkStream stream = new NetworkStream(fileSocket, true))
+                                                    file.CopyTo(stream);
 
                                             }
 
@@ -558,23 +543,23 @@ namespace Untitled.Core.Classes
                                     else
                                     {
 
-                                        ClientSocket.Send(ascii.GetBytes("0;"));
+                                        ClientSocket.Send(utf8.GetBytes("0;"));
                                         log.WriteLog("FileSending", "Android requested file: " + str.Replace("d;", ""));
 
                                         //Send file in the current client request
                                         FileInfo info = new FileInfo(str.Replace("d;", ""));
 
-                                        ClientSocket.Send(ascii.GetBytes(info.Name + ";" + info.Length.ToString() + ";"));
+                                        ClientSocket.Send(utf8.GetBytes(info.Name + ";" + info.Length.ToString() + ";"));
 
-                                        Int64 fileSize = new FileInfo(str.Replace("d;", "")).Length;
+                                        Int64 fileSize = info.Length;
                                         log.WriteLog("FileSending", "File information: " + info.Name + ":" + fileSize);
 
                                         Thread.Sleep(1000);
 
-                                        using (FileStream file1 = new FileStream(str.Replace("d;", ""), FileMode.Open, FileAccess.Read, FileShare.Read))
+                                        using (FileStream file = new FileStream(str.Replace("d;", ""), FileMode.Open, FileAccess.Read, FileShare.Read))
                                         {
 
-                                            file1.CopyTo(new NetworkStream(ClientSocket));
+                                            file.CopyTo(new NetworkStream(ClientSocket));
 
                                         }
 
@@ -593,49 +578,49 @@ namespace Untitled.Core.Classes
 
                                     StringReader st = new StringReader(str.Replace("d;", ""));
 
-                                    list = Directory.EnumerateDirectories(st.ReadLine()).ToList();
-                                    List<String> list1 = Directory.EnumerateFiles(str.Trim()).ToList();
+                                    folders = Directory.EnumerateDirectories(st.ReadLine()).ToList();
+                                    List<String> files = Directory.EnumerateFiles(str.Trim()).ToList();
 
                                     builder = new StringBuilder();
 
-                                    foreach (String dr in list)
+                                    foreach (String folder in folders)
                                     {
 
-                                        DirectoryInfo dr1 = new DirectoryInfo(dr);
+                                        DirectoryInfo folderInfo = new DirectoryInfo(folder);
 
-                                        if ((dr1.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
-                                            builder.AppendLine(dr);
+                                        if ((folderInfo.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
+                                            builder.AppendLine(folder);
 
                                     }
-                                    foreach (String dr in list1)
+                                    foreach (String file in files)
                                     {
 
-                                        builder.AppendLine(dr);
+                                        builder.AppendLine(file);
 
                                     }
 
                                     builder.Append("-");
 
-                                    foreach (String dr in list)
+                                    foreach (String folder in folders)
                                     {
 
-                                        DirectoryInfo dr1 = new DirectoryInfo(dr);
+                                        DirectoryInfo folderInfo = new DirectoryInfo(folder);
 
-                                        if ((dr1.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
-                                            builder.AppendLine(new DirectoryInfo(dr).Name + "\\");
+                                        if ((folderInfo.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
+                                            builder.AppendLine(folderInfo.Name + "\\");
 
                                     }
-                                    foreach (String dr in list1)
+                                    foreach (String file in files)
                                     {
 
-                                        builder.AppendLine(new FileInfo(dr).Name);
+                                        builder.AppendLine(new FileInfo(file).Name);
 
                                     }
 
                                     builder.AppendLine("-");
 
-                                    Byte[] buf2 = Encoding.UTF8.GetBytes(builder.ToString());
-                                    ClientSocket.Send(buf2);
+                                    Byte[] directoryMap = Encoding.UTF8.GetBytes(builder.ToString());
+                                    ClientSocket.Send(directoryMap);
 
                                     log.WriteLog("FileBrowsing", "Directory Map sent");
 
