@@ -47,7 +47,7 @@ namespace Untitled.Core.Classes
         private void ReceiveFile(Socket ClientSocket)
         {
 
-            Byte[] fileName;
+            Byte[] header;
             Byte[] receivedBytes;
             Int32 i = 1;
 
@@ -56,14 +56,14 @@ namespace Untitled.Core.Classes
 
                 while (true)
                 {
-                    fileName = new Byte[2048];
+                    header = new Byte[2048];
                     receivedBytes = new Byte[819200];
 
-                    Int32 ae = ClientSocket.Receive(fileName);
+                    Int32 received = ClientSocket.Receive(header);
 
 
-                    ASCIIEncoding asc1 = new ASCIIEncoding();
-                    String file = asc1.GetString(fileName, 0, ae);
+                    ASCIIEncoding ascii = new ASCIIEncoding();
+                    String headerText = ascii.GetString(header, 0, received);
 
 
                     String receivedFileName = String.Empty;
@@ -73,55 +73,55 @@ namespace Untitled.Core.Classes
                     String deviceName = String.Empty;
                     String isMedia = String.Empty;
 
-                    String[] allFileInfo = file.Split(';');
+                    String[] allFileInfo = headerText.Split(';');
 
-                    receivedFileName = allFileInfo[0];
-                    receivedRelativeFolder = allFileInfo[1];
+                    receivedRelativeFolder = allFileInfo[0];
+                    receivedFileName = allFileInfo[1];
                     receivedFileSize = allFileInfo[2];
                     TotalNumberOfFiles = allFileInfo[3];
                     isMedia = allFileInfo[4];
                     deviceName = allFileInfo[5];
 
-                    EnsureInsideWorkFolder(deviceName, receivedFileName);
-                    EnsureInsideWorkFolder(deviceName, receivedFileName, receivedRelativeFolder);
+                    EnsureInsideWorkFolder(deviceName, receivedRelativeFolder);
+                    EnsureInsideWorkFolder(deviceName, receivedRelativeFolder, receivedFileName);
 
-                    if (!Directory.Exists(Path.Combine(deviceName, receivedFileName)))
+                    if (!Directory.Exists(Path.Combine(deviceName, receivedRelativeFolder)))
                     {
 
-                        Directory.CreateDirectory(Path.Combine(deviceName, receivedFileName));
+                        Directory.CreateDirectory(Path.Combine(deviceName, receivedRelativeFolder));
 
                     }
 
-                    while (File.Exists(Path.Combine(deviceName, receivedFileName, receivedRelativeFolder)))
+                    while (File.Exists(Path.Combine(deviceName, receivedRelativeFolder, receivedFileName)))
                     {
 
-                        if (receivedRelativeFolder.LastIndexOf(".") != -1)
+                        if (receivedFileName.LastIndexOf(".") != -1)
                         {
 
-                            receivedRelativeFolder = receivedRelativeFolder.Substring(0, receivedRelativeFolder.LastIndexOf(".")) + "(00)" + receivedRelativeFolder.Substring(receivedRelativeFolder.LastIndexOf("."));
+                            receivedFileName = receivedFileName.Substring(0, receivedFileName.LastIndexOf(".")) + "(00)" + receivedFileName.Substring(receivedFileName.LastIndexOf("."));
 
                         }
                         else
                         {
 
-                            receivedRelativeFolder += "(00)";
+                            receivedFileName += "(00)";
 
                         }
 
                     }
 
-                    using (FileStream file1 = new FileStream(Path.Combine(deviceName, receivedFileName, receivedRelativeFolder), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+                    using (FileStream file = new FileStream(Path.Combine(deviceName, receivedRelativeFolder, receivedFileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                     {
                         
                         Int32 totalReceived = 0;
 
-                        while ((ae = ClientSocket.Receive(receivedBytes, Math.Min(receivedBytes.Length, Int32.Parse(receivedFileSize) - totalReceived), SocketFlags.None)) > 0)
+                        while ((received = ClientSocket.Receive(receivedBytes, Math.Min(receivedBytes.Length, Int32.Parse(receivedFileSize) - totalReceived), SocketFlags.None)) > 0)
                         {
 
-                            totalReceived += ae;
+                            totalReceived += received;
                                 
-                            file1.Write(receivedBytes, 0, ae);
-                            file1.Flush(true);
+                            file.Write(receivedBytes, 0, received);
+                            file.Flush(true);
 
                             if (totalReceived == Int32.Parse(receivedFileSize))
                                 break;
