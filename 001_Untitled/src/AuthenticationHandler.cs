@@ -19,7 +19,7 @@ namespace Untitled
 
         public Boolean SecurityFileExist { get; set; }
 
-        public String Path_SecurityLogFile
+        public String Path_DataFolder
         {
             get
             {
@@ -37,14 +37,14 @@ namespace Untitled
         {
 
             //First step, create the data folder if it doesn't exist.
-            if (!Directory.Exists(Path_SecurityLogFile))
+            if (!Directory.Exists(Path_DataFolder))
             {
 
                 try
                 {
 
                     //Create folder
-                    Directory.CreateDirectory(Path_SecurityLogFile);
+                    Directory.CreateDirectory(Path_DataFolder);
                     SecurityFileExist = true;
 
                 }
@@ -67,17 +67,17 @@ namespace Untitled
             sql.ConnectionString = new SQLiteConnectionStringBuilder()
             {
 
-                DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName),
+                DataSource = Path.Combine(Path_DataFolder, DatabaseName),
                 Version = 3,
 
             }.ConnectionString;
 
             com = new SQLiteCommand(sql);
 
-            if (!File.Exists(Path.Combine(Path_SecurityLogFile, DatabaseName)))
+            if (!File.Exists(Path.Combine(Path_DataFolder, DatabaseName)))
             {
 
-                SQLiteConnection.CreateFile(Path.Combine(Path_SecurityLogFile, DatabaseName));
+                SQLiteConnection.CreateFile(Path.Combine(Path_DataFolder, DatabaseName));
 
                 //Open database, and create tables
                 sql.Open();
@@ -127,7 +127,7 @@ namespace Untitled
                 SQLiteConnectionStringBuilder str = new SQLiteConnectionStringBuilder()
                 {
 
-                    DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName),
+                    DataSource = Path.Combine(Path_DataFolder, DatabaseName),
 
                 };
 
@@ -201,7 +201,7 @@ namespace Untitled
 
                 //Add the serial number as the key, and flag as the value. 1 if Allowed, 0 if not.
                 if (!dict_deviceStatuses.ContainsKey(reader.GetString(0)))
-                    dict_deviceStatuses.Add(reader.GetString(0), reader.GetInt32(1) == 1 ? true : false);
+                    dict_deviceStatuses.Add(reader.GetString(0), reader.GetInt32(1) == 1);
 
                 if (reader.GetInt32(2) == 1)
                     AdminDeviceSerial = reader.GetString(0);
@@ -285,7 +285,7 @@ namespace Untitled
                 SQLiteConnectionStringBuilder str = new SQLiteConnectionStringBuilder()
                 {
 
-                    DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName),
+                    DataSource = Path.Combine(Path_DataFolder, DatabaseName),
 
                 };
 
@@ -322,7 +322,7 @@ namespace Untitled
                 SQLiteConnectionStringBuilder str = new SQLiteConnectionStringBuilder()
                 {
 
-                    DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName),
+                    DataSource = Path.Combine(Path_DataFolder, DatabaseName),
 
                 };
 
@@ -365,7 +365,7 @@ namespace Untitled
                 SQLiteConnectionStringBuilder str = new SQLiteConnectionStringBuilder()
                 {
 
-                    DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName),
+                    DataSource = Path.Combine(Path_DataFolder, DatabaseName),
 
                 };
 
@@ -379,18 +379,18 @@ namespace Untitled
             com.CommandText = "select * from tbAdmin";
             SQLiteDataReader reader = com.ExecuteReader();
 
-            String x;
+            String password;
 
             if (reader.Read())
-                x = reader[1].ToString();
+                password = reader[1].ToString();
             else
-                x = "-1";
+                password = "-1";
 
             reader.Close();
             reader.Dispose();
 
 
-            return x;
+            return password;
 
         }
 

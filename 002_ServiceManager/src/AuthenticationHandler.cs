@@ -9,7 +9,7 @@ namespace Service_Manager
 {
     public class AuthenticationHandler
     {
-        public string Path_SecurityLogFile
+        public string Path_DataFolder
         {
             get
             {
@@ -27,11 +27,11 @@ namespace Service_Manager
 
         public AuthenticationHandler()
         {
-            if (!Directory.Exists(Path_SecurityLogFile))
+            if (!Directory.Exists(Path_DataFolder))
             {
                 try
                 {
-                    Directory.CreateDirectory(Path_SecurityLogFile);
+                    Directory.CreateDirectory(Path_DataFolder);
                     DatabaseExist = true;
                 }
                 catch (IOException)
@@ -52,13 +52,13 @@ namespace Service_Manager
 
             SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
            
-            sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+            sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
             sb.Version = 3;
             sql.ConnectionString = sb.ConnectionString;
             com = new SQLiteCommand(sql);
 
-            if (!File.Exists(Path.Combine(Path_SecurityLogFile, DatabaseName))) {
-                SQLiteConnection.CreateFile(Path.Combine(Path_SecurityLogFile, DatabaseName));
+            if (!File.Exists(Path.Combine(Path_DataFolder, DatabaseName))) {
+                SQLiteConnection.CreateFile(Path.Combine(Path_DataFolder, DatabaseName));
                 sql.Open();
                 com.CommandText = "create table tbDeviceStatus (_id integer primary key not null, SerialNumber varchar2(30), IsAdmin Integer(1), Allowed Integer(1), DateRegistered varchar2(100), DataSent varchar2(100), DataReceived varchar2(100), LastConnected varchar2(100))";
                 com.ExecuteNonQuery();
@@ -81,7 +81,7 @@ namespace Service_Manager
                 lstDevices = new List<Device>();
                 SQLiteConnection sqlConn = new SQLiteConnection();
                 SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
-                sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+                sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
                 sb.Version = 3;
                 sqlConn.ConnectionString = sb.ConnectionString;
                
@@ -99,8 +99,8 @@ namespace Service_Manager
                         lstDevices.Add(new Device()
                         {
                             SerialNumber = dr.GetString(0),
-                            IsAdmin = (dr.GetInt32(1) == 1 ? true : false),
-                            IsAllowed = (dr.GetInt32(2) == 1 ? true : false),
+                            IsAdmin = dr.GetInt32(1) == 1,
+                            IsAllowed = dr.GetInt32(2) == 1,
                             DateRegistered = dr.GetString(3),
                         });
 
@@ -109,8 +109,8 @@ namespace Service_Manager
                             lstDevices.Add(new Device()
                             {
                                 SerialNumber = dr.GetString(0),
-                                IsAdmin = (dr.GetInt32(1) == 1 ? true : false),
-                                IsAllowed = (dr.GetInt32(2) == 1 ? true : false),
+                                IsAdmin = dr.GetInt32(1) == 1,
+                                IsAllowed = dr.GetInt32(2) == 1,
                                 DateRegistered = dr.GetString(3),
                             });
                         };
@@ -150,7 +150,7 @@ namespace Service_Manager
             {
                 sql = new SQLiteConnection();
                 SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
-                sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+                sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
                 sql.ConnectionString = sb.ConnectionString;
                 com = new SQLiteCommand("", sql);
                 sql.Open();
@@ -175,7 +175,7 @@ namespace Service_Manager
             {
                 sql = new SQLiteConnection();
                 SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
-                sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+                sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
                 sql.ConnectionString = sb.ConnectionString;
                 com = new SQLiteCommand("", sql);
                 sql.Open();
@@ -200,7 +200,7 @@ namespace Service_Manager
             {
                 sql = new SQLiteConnection();
                 SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
-                sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+                sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
                 sql.ConnectionString = sb.ConnectionString;
                 com = new SQLiteCommand(sql);
                 sql.Open();
@@ -231,7 +231,7 @@ namespace Service_Manager
                 {
                     sql = new SQLiteConnection();
                     SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
-                    sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+                    sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
                     sql.ConnectionString = sb.ConnectionString;
                     com = new SQLiteCommand(sql);
                     sql.Open();
@@ -256,7 +256,7 @@ namespace Service_Manager
                 {
                     sql = new SQLiteConnection();
                     SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
-                    sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+                    sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
                     sql.ConnectionString = sb.ConnectionString;
                     com = new SQLiteCommand(sql);
                     sql.Open();
@@ -281,7 +281,7 @@ namespace Service_Manager
                 {
                     sql = new SQLiteConnection();
                     SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
-                    sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+                    sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
                     sql.ConnectionString = sb.ConnectionString;
                     com = new SQLiteCommand(sql);
                     sql.Open();
@@ -306,7 +306,7 @@ namespace Service_Manager
                 {
                     sql = new SQLiteConnection();
                     SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
-                    sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+                    sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
                     sql.ConnectionString = sb.ConnectionString;
                     com = new SQLiteCommand(sql);
                     sql.Open();
@@ -329,7 +329,7 @@ namespace Service_Manager
             {
                 sql = new SQLiteConnection();
                 SQLiteConnectionStringBuilder sb = new SQLiteConnectionStringBuilder();
-                sb.DataSource = Path.Combine(Path_SecurityLogFile, DatabaseName);
+                sb.DataSource = Path.Combine(Path_DataFolder, DatabaseName);
                 sql.ConnectionString = sb.ConnectionString;
                 com = new SQLiteCommand(sql);
                 sql.Open();
