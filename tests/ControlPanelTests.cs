@@ -42,12 +42,12 @@ namespace Tests
         public void RegisteredDevicesAreBlockedAndAllowed()
         {
             var handler = FreshHandler();
-            Assert.Equal("No Device Registered", handler.getRegsiteredDevices().Single().SerialNumber);
+            Assert.Equal("No Device Registered", handler.getRegisteredDevices().Single().SerialNumber);
             new Untitled.AuthenticationHandler().RegisterDevice("SERIAL1", 1);
             Assert.True(handler.BlockDevice("SERIAL1"));
-            Assert.False(handler.getRegsiteredDevices().Single().IsAllowed);
+            Assert.False(handler.getRegisteredDevices().Single().IsAllowed);
             Assert.True(handler.AllowDevice("SERIAL1"));
-            var device = handler.getRegsiteredDevices().Single();
+            var device = handler.getRegisteredDevices().Single();
             Assert.Equal("SERIAL1", device.SerialNumber);
             Assert.True(device.IsAllowed);
         }
@@ -61,7 +61,7 @@ namespace Tests
                 handler.setAdminPassword("master");
                 handler.setUserPassword("user");
                 Assert.Equal("true\r\n", SignIn("SERIAL2", "user"));
-                var device = handler.getRegsiteredDevices().Single();
+                var device = handler.getRegisteredDevices().Single();
                 Assert.True(device.IsAllowed);
                 Assert.False(device.IsAdmin);
                 Assert.True(handler.BlockDevice("SERIAL2"));

@@ -100,7 +100,7 @@ namespace Tests
                     Send(second, Master);
                     Assert.Equal("true\r\n", ReadUntil(second, "\r\n"));
                 }
-                var device = new Service_Manager.AuthenticationHandler().getRegsiteredDevices().Single();
+                var device = new Service_Manager.AuthenticationHandler().getRegisteredDevices().Single();
                 Assert.True(device.IsAllowed && device.IsAdmin);
                 Thread.Sleep(1500);
                 Assert.Equal("-3\r\n", SignIn("SERIAL1", Master));

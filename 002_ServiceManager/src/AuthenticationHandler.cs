@@ -74,7 +74,7 @@ namespace Service_Manager
                 sql.Open();
         }
 
-        public List<Device> getRegsiteredDevices()
+        public List<Device> getRegisteredDevices()
         {
             if (DatabaseExist)
             {

@@ -6,7 +6,7 @@ namespace Service_Manager
         private string _serialnumber;
         private bool _isAllowed;
         private bool _isAdmin;
-        private string _dateregsitered;
+        private string _dateRegistered;
 
         public string SerialNumber
         {
@@ -25,8 +25,8 @@ namespace Service_Manager
         }
         public string DateRegistered
         {
-            get { return _dateregsitered; }
-            set { _dateregsitered = value; }
+            get { return _dateRegistered; }
+            set { _dateRegistered = value; }
         }
         #endregion
     }

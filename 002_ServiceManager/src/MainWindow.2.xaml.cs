@@ -197,9 +197,9 @@ namespace Service_Manager
                 {
                     ribBtnSetUserPassword.IsEnabled = isUserPasswordSet;
                     ribBtnSetMasterPassword.IsEnabled = isMasterPasswordSet;
-                    // getRegsiteredDevices is called inside the dispatched action, so it runs on
+                    // getRegisteredDevices is called inside the dispatched action, so it runs on
                     // the UI thread.
-                    lstConnectedDevices.ItemsSource = authentication.getRegsiteredDevices();
+                    lstConnectedDevices.ItemsSource = authentication.getRegisteredDevices();
 
                 }));
 
@@ -341,10 +341,10 @@ namespace Service_Manager
             {
                 MessageBox.Show(Utils.GetUIString("Device_Allowed"), Utils.GetUIString("Service_Controller"), MessageBoxButton.OK, MessageBoxImage.Information);
 
-                // Clearing ItemsSource first makes the list rebind even if getRegsiteredDevices
+                // Clearing ItemsSource first makes the list rebind even if getRegisteredDevices
                 // returns the same collection instance.
                 lstConnectedDevices.ItemsSource = null;
-                lstConnectedDevices.ItemsSource = authentication.getRegsiteredDevices();
+                lstConnectedDevices.ItemsSource = authentication.getRegisteredDevices();
 
             }
             else
@@ -361,7 +361,7 @@ namespace Service_Manager
                 MessageBox.Show(Utils.GetUIString("Device_Blocked"), Utils.GetUIString("Service_Controller"), MessageBoxButton.OK, MessageBoxImage.Information);
 
                 lstConnectedDevices.ItemsSource = null;
-                lstConnectedDevices.ItemsSource = authentication.getRegsiteredDevices();
+                lstConnectedDevices.ItemsSource = authentication.getRegisteredDevices();
             }
             else
             {

@@ -222,7 +222,7 @@ namespace Service_Manager
                 // back. It also clears the selection, so SelectionChanged disables both buttons
                 // again.
                 this.lstConnectedDevices.ItemsSource = null;
-                this.lstConnectedDevices.ItemsSource = (IEnumerable)this.authentication.getRegsiteredDevices();
+                this.lstConnectedDevices.ItemsSource = this.authentication.getRegisteredDevices();
             }
             else
             {
@@ -257,7 +257,7 @@ namespace Service_Manager
 
                 //refresh list
                 this.lstConnectedDevices.ItemsSource = null;
-                this.lstConnectedDevices.ItemsSource = (IEnumerable)this.authentication.getRegsiteredDevices();
+                this.lstConnectedDevices.ItemsSource = this.authentication.getRegisteredDevices();
             }
             else
             {
@@ -718,7 +718,7 @@ namespace Service_Manager
                         // missing. The Change buttons are not touched.
                         bool UserPasswordIsSet = this.authentication.getUserPassword() == "-1" ? true : false;
                         bool MasterPasswordIsSet = this.authentication.getAdminPassword() == "-1" ? true : false;
-                        IEnumerable devices = this.authentication.getRegsiteredDevices();
+                        IEnumerable devices = this.authentication.getRegisteredDevices();
 
                         this.Dispatcher.BeginInvoke(
                            new Action(

@@ -63,7 +63,7 @@ namespace Service_Manager.Controls
             }
 
             string extension = System.IO.Path.GetExtension(item.Name).TrimStart('.').ToLowerInvariant();
-            if (Core.Utils.Arr_VideoExtenssions.Contains(extension) || Core.Utils.Arr_MusicExtenssions.Contains(extension))
+            if (Core.Utils.Arr_VideoExtensions.Contains(extension) || Core.Utils.Arr_MusicExtensions.Contains(extension))
             {
                 try
                 {

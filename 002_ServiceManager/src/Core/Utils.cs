@@ -2,7 +2,7 @@ namespace Service_Manager.Core
 {
     class Utils
     {
-        public static string[] Arr_VideoExtenssions = {
+        public static string[] Arr_VideoExtensions = {
                                                       "mp4",
                                                       "avi",
                                                       "mov",
@@ -10,7 +10,7 @@ namespace Service_Manager.Core
                                                       "mpeg",
                                                       "wmv"};
 
-        public static string[] Arr_MusicExtenssions = {
+        public static string[] Arr_MusicExtensions = {
                                                       "mp3",
                                                       "wma"};
     }
