@@ -59,12 +59,9 @@ namespace Service_Manager
                 // Removes only the exact executable file name, leaving the folder with its
                 // trailing separator: "C:\Apps\DSM Control Panel.exe" becomes "C:\Apps\". Under
                 // any other file name the full path comes back unchanged.
-                var path =
-                    System.Reflection.Assembly.GetExecutingAssembly().Location.Replace(
+                return System.Reflection.Assembly.GetExecutingAssembly().Location.Replace(
                         "DSM Control Panel.exe",
                         string.Empty);
-
-                return path;
             }
         }
         public string Path_SecurityLogFile
@@ -716,16 +713,16 @@ namespace Service_Manager
                         // Each value is true when the stored password is "-1", meaning absent.
                         // Each Set button is therefore enabled only while that password is
                         // missing. The Change buttons are not touched.
-                        bool UserPasswordIsSet = this.authentication.getUserPassword() == "-1" ? true : false;
-                        bool MasterPasswordIsSet = this.authentication.getAdminPassword() == "-1" ? true : false;
+                        bool UserPasswordIsMissing = this.authentication.getUserPassword() == "-1";
+                        bool MasterPasswordIsMissing = this.authentication.getAdminPassword() == "-1";
                         IEnumerable devices = this.authentication.getRegisteredDevices();
 
                         this.Dispatcher.BeginInvoke(
                            new Action(
                          () =>
                          {
-                             this.ribBtnSetUserPassword.IsEnabled = UserPasswordIsSet;
-                             this.ribBtnSetMasterPassword.IsEnabled = MasterPasswordIsSet;
+                             this.ribBtnSetUserPassword.IsEnabled = UserPasswordIsMissing;
+                             this.ribBtnSetMasterPassword.IsEnabled = MasterPasswordIsMissing;
                              // The devices were read above, inside the try; this callback only
                              // shows them on the UI thread.
                              this.lstConnectedDevices.ItemsSource = devices;
@@ -783,10 +780,10 @@ namespace Service_Manager
             // The flag ensures only one FileBrowser is ever created for the tab.
             if (!isloaded)
             {
-                var webpage = (System.Windows.Controls.TabItem)sender;
+                var tab = (System.Windows.Controls.TabItem)sender;
 
                 // The negative left margin pulls the browser 15 pixels left within the tab.
-                webpage.Content = new Service_Manager.Controls.FileBrowser()
+                tab.Content = new Service_Manager.Controls.FileBrowser()
                 {
                     VerticalAlignment = VerticalAlignment.Stretch,
                     HorizontalAlignment = HorizontalAlignment.Stretch,
