@@ -27,14 +27,12 @@ namespace Service_Manager
 
         private void GenerateSaveEncryptionKey()
         {
-            var sKey = "";
             if (!(File.Exists(FirstEncryptedKeyPath)))
             {
                 using (var fSecretKeyStream = new FileStream(FirstKeyPath, FileMode.Create, FileAccess.Write, FileShare.Read))
                 using (var sSecretKeyWriter = new StreamWriter(fSecretKeyStream))
                 {
-                    sKey = GenerateKey();
-                    sSecretKeyWriter.WriteLine(sKey);
+                    sSecretKeyWriter.WriteLine(GenerateKey());
                     sSecretKeyWriter.Flush();
 
                     EncryptFile(FirstKeyPath, FirstEncryptedKeyPath, "CHANGEME");
@@ -98,7 +96,7 @@ namespace Service_Manager
         internal string GenerateKey()
         {
             //Generate Key Must Be 8 Cahracters long, printable ASCII, so that it is read back as written
-            DESCryptoServiceProvider desKeyGenerator = (DESCryptoServiceProvider)DES.Create();
+            DES desKeyGenerator = DES.Create();
             return new string(Array.ConvertAll(desKeyGenerator.Key, b => (char)('!' + b % 94)));
         }
 
@@ -113,9 +111,9 @@ namespace Service_Manager
                 desEncryption.IV = ASCIIEncoding.ASCII.GetBytes(sKey);
                 ICryptoTransform encryptor = desEncryption.CreateEncryptor();
                 CryptoStream encryptStream = new CryptoStream(fileEncrypted, encryptor, CryptoStreamMode.Write);
-                byte[] fileLength = new byte[file.Length];
-                file.Read(fileLength, 0, fileLength.Length);
-                encryptStream.Write(fileLength, 0, fileLength.Length);
+                byte[] fileBytes = new byte[file.Length];
+                file.Read(fileBytes, 0, fileBytes.Length);
+                encryptStream.Write(fileBytes, 0, fileBytes.Length);
 
                 encryptStream.Close();
                 file.Close();
@@ -142,9 +140,8 @@ namespace Service_Manager
                     fileDecrypted.Flush();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var exceptionMessage = ex.Message;
                 throw;
             }
         }
