@@ -110,7 +110,6 @@ namespace Service_Manager.Core
 
             byte[] readBuffer = new byte[1048576];
             int received = 0;
-            string receivedText = string.Empty;
             List<string> folderLines = new List<string>();
             List<string> fileLines = new List<string>();
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1));
@@ -132,7 +131,7 @@ namespace Service_Manager.Core
             }
 
             
-            receivedText += Encoding.UTF8.GetString(listing.ToArray());
+            string receivedText = Encoding.UTF8.GetString(listing.ToArray());
 
             System.IO.StringReader reader = new System.IO.StringReader(receivedText);
 

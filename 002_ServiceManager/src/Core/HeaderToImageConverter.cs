@@ -2,11 +2,10 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
-using System.Linq;
 
 namespace Service_Manager.Core
 {
-    [ValueConversion(typeof(string), typeof(bool))]
+    [ValueConversion(typeof(FolderModule), typeof(BitmapImage))]
     public class HeaderToImageConverter : IValueConverter
     {
         public static HeaderToImageConverter Instance =
@@ -32,7 +31,7 @@ namespace Service_Manager.Core
                     return new BitmapImage(uriFolder);
                 }
 
-                if (new[] { folderModule.Name.EndsWith(".zip") ||
+                if (folderModule.Name.EndsWith(".zip") ||
                     folderModule.Name.EndsWith(".rar") ||
                     folderModule.Name.EndsWith(".7z") ||
                     folderModule.Name.EndsWith(".tgz") ||
@@ -40,37 +39,33 @@ namespace Service_Manager.Core
                     folderModule.Name.EndsWith(".gz") ||
                     folderModule.Name.EndsWith(".tar") ||
                     folderModule.Name.EndsWith(".xz") ||
-                    folderModule.Name.EndsWith(".lzma")
-                }.All(x => x))
+                    folderModule.Name.EndsWith(".lzma"))
                 {
                     var uriArchive = new Uri("pack://application:,,,/Images/winrar img.gif");
                     return new BitmapImage(uriArchive);
                 }
 
                 if (
-                    new[] { folderModule.Name.EndsWith(".mp3") ||
+                    folderModule.Name.EndsWith(".mp3") ||
                     folderModule.Name.EndsWith(".mp4") ||
                     folderModule.Name.EndsWith(".avi") ||
                     folderModule.Name.EndsWith(".mov") ||
                     folderModule.Name.EndsWith(".wma") ||
-                    folderModule.Name.EndsWith(".3gp")
-
-                }.All(x => x != false))
+                    folderModule.Name.EndsWith(".3gp"))
                 {
                     var uriMedia = new Uri("pack://application:,,,/Images/mediaFile.png");
                     return new BitmapImage(uriMedia);
                 }
 
                 if (
-                    new[] { folderModule.Name.EndsWith(".jpg") ||
+                    folderModule.Name.EndsWith(".jpg") ||
                     folderModule.Name.EndsWith(".img") ||
                     folderModule.Name.EndsWith(".gif") ||
                     folderModule.Name.EndsWith(".png") ||
-                    folderModule.Name.EndsWith(".jpeg")
-                }.All(x => x != false))
+                    folderModule.Name.EndsWith(".jpeg"))
                 {
-                    var uriMedia = new Uri("pack://application:,,,/Images/gif-31.png");
-                    return new BitmapImage(uriMedia);
+                    var uriImage = new Uri("pack://application:,,,/Images/gif-31.png");
+                    return new BitmapImage(uriImage);
                 }
 
                 if (folderModule.Name.EndsWith(".ko"))

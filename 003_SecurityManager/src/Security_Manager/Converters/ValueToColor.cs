@@ -4,7 +4,7 @@ using System.Windows.Media;
 
 namespace Security_Manager.Converters
 {
-    [ValueConversion(typeof(string), typeof(bool))]
+    [ValueConversion(typeof(string), typeof(Brush))]
     public class ValueToColor : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
