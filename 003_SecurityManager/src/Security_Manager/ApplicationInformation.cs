@@ -107,7 +107,7 @@ namespace Security_Manager
                 // An empty value name reads the key's default value; any exception counts as "not
                 // present".
                 return Registry.GetValue(Registry.ClassesRoot.OpenSubKey(@"*\Shell\Send To Android\command").Name,
-                                                                String.Empty, "-1").ToString() == "-1" ? false : true;
+                                                                String.Empty, "-1").ToString() != "-1";
             }
             catch (Exception)
             {
@@ -121,7 +121,7 @@ namespace Security_Manager
             try
             {
                 return Registry.GetValue(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\Directory\shell\Sync with Android\command").Name,
-                                                               String.Empty, "-1").ToString() == "-1" ? false : true;
+                                                               String.Empty, "-1").ToString() != "-1";
             }
             catch (Exception)
             {
@@ -268,8 +268,8 @@ Each and every area holds quite an impressive array of options that makes almost
         {
             // Any rule with this exact name counts, whatever its enabled state, direction or
             // action.
-            INetFwPolicy2 _firewallManager = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
-            foreach (INetFwRule r in _firewallManager.Rules)
+            INetFwPolicy2 firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+            foreach (INetFwRule r in firewallPolicy.Rules)
             {
                 if (r.Name == Appname)
                     return true;

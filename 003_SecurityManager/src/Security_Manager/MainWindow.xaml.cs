@@ -102,13 +102,12 @@ namespace Security_Manager
 
             settings.appInfo = app;
             settings.AppName = app.AppName;
-            settings.Flag = app.Program_Title;
-            // This holds the installed check, not a startup setting. It drives the install,
-            // startup and firewall buttons.
-            var onStartup = CheckInstalled(app.AppName);
+            settings.ProgramTitle = app.Program_Title;
+            // The installed check drives the install, startup and firewall buttons.
+            var installed = CheckInstalled(app.AppName);
             // Message Center's firewall rule is named "Droid Manager Service", as Refresh reads it.
             var Allowed = securityhandler.isAllowedThroughFirewall(app.Program_Title == Programs.MessageCenter ? "Droid Manager Service" : app.AppName);
-            var logPath = false;
+            var logExists = false;
             var valid = true;
             switch (app.Program_Title)
             {
@@ -116,39 +115,39 @@ namespace Security_Manager
                 // The other programs only check whether their log file exists.
                 case Programs.DroidManager:
                     settings.Height = 353;
-                    logPath = false;
+                    logExists = false;
                     settings.chkSendToAndroid.IsChecked = app.CheckSendToAndroid();
                     settings.chkSyncWithAndroid.IsChecked = app.CheckSyncWithAndroid();
                     break;
                 case Programs.DroidSyncManager:
                     settings.Height = 141;
-                    logPath = File.Exists(settings.DroidSyncManagerLog);
+                    logExists = File.Exists(settings.DroidSyncManagerLog);
                     break;
                 case Programs.MessageCenter:
                     settings.Height = 141;
-                    logPath = File.Exists(settings.DroidManagerServiceLog);
+                    logExists = File.Exists(settings.DroidManagerServiceLog);
                     break;
                 default:
-                    logPath = false;
+                    logExists = false;
                     break;
             }
-            // The firewall button is enabled exactly when Allowed and onStartup differ. For
+            // The firewall button is enabled exactly when Allowed and installed differ. For
             // example, installed but not allowed enables it, and installed and allowed disables
             // it.
-            if (Allowed == true && onStartup == true)//Enable Allow Through Firewall button
+            if (Allowed && installed)//Enable Allow Through Firewall button
                 settings.btnAllowFirewall.IsEnabled = false;
-            else if (Allowed == false && onStartup == true)
+            else if (!Allowed && installed)
                 settings.btnAllowFirewall.IsEnabled = true;
-            else if (Allowed == false && onStartup == false)
+            else if (!Allowed && !installed)
                 settings.btnAllowFirewall.IsEnabled = false;
-            else if (Allowed == true && onStartup == false)
+            else if (Allowed && !installed)
                 settings.btnAllowFirewall.IsEnabled = true;
 
             //Enable Install button
-            settings.btnInstall.IsEnabled = onStartup == false;
+            settings.btnInstall.IsEnabled = !installed;
             // The log button is enabled only when the program's log file exists.
-            settings.btnOpenLog.IsEnabled = logPath == true;
-            settings.btnRunOnStartup.IsEnabled = onStartup == true;
+            settings.btnOpenLog.IsEnabled = logExists;
+            settings.btnRunOnStartup.IsEnabled = installed;
             if (!valid)
             {
                 grd.Children.Remove(settings);

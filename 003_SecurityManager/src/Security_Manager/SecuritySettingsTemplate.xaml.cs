@@ -15,7 +15,7 @@ namespace Security_Manager
 {
     public partial class SecuritySettingsTemplate : UserControl
     {
-        internal EnumsAndTags.Programs Flag;
+        internal EnumsAndTags.Programs ProgramTitle;
         internal ApplicationInformation appInfo;
         public void ShowHideControl(bool ShowControl)
         {
@@ -73,7 +73,7 @@ namespace Security_Manager
         private void btnAllowFirewall_Click(object sender, RoutedEventArgs e)
         {
             bool Allowed;
-            switch (Flag)
+            switch (ProgramTitle)
             {
                 case EnumsAndTags.Programs.DroidManager:
                     Allowed = Security_Handler.AllowFirewall("Droid Manager", System.IO.Path.Combine(InstallPath, "DroidManagerService.exe"), "Allow Droid Manager Service through firewall");
@@ -100,7 +100,7 @@ namespace Security_Manager
         {
             try
             {
-                switch (Flag)
+                switch (ProgramTitle)
                 {
                     case EnumsAndTags.Programs.DroidManager:
                         Process.Start(DroidManagerServiceLog);
@@ -125,7 +125,7 @@ namespace Security_Manager
             string InstallerPath = string.Empty;
             try
             {
-                switch (Flag)
+                switch (ProgramTitle)
                 {
                     case EnumsAndTags.Programs.DroidManager:
                         InstallerPath = Path.Combine(fi.DirectoryName,"Extras", "Droid Manager Pro Setup.exe");
