@@ -17,7 +17,7 @@ namespace Untitled
 
         public Dictionary<String, Boolean> dict_deviceStatuses = null;
 
-        public Boolean SecurityFileExist { get; set; }
+        public Boolean DataFolderExist { get; set; }
 
         public String Path_DataFolder
         {
@@ -45,21 +45,21 @@ namespace Untitled
 
                     //Create folder
                     Directory.CreateDirectory(Path_DataFolder);
-                    SecurityFileExist = true;
+                    DataFolderExist = true;
 
                 }
                 catch (IOException)
                 {
-                    SecurityFileExist = false;
+                    DataFolderExist = false;
                 }
                 catch (Exception)
                 {
-                    SecurityFileExist = false;
+                    DataFolderExist = false;
                 }
 
             }
             else
-                SecurityFileExist = true;
+                DataFolderExist = true;
 
             //Create our sqlite database
             sql = new SQLiteConnection();
