@@ -266,7 +266,7 @@ namespace Untitled
         public Boolean isDeviceAllowed(String SerialNumber)
         {
 
-            return (dict_deviceStatuses.ContainsKey(SerialNumber) && dict_deviceStatuses[SerialNumber] == true);
+            return (dict_deviceStatuses.ContainsKey(SerialNumber) && dict_deviceStatuses[SerialNumber]);
 
         }
 

@@ -211,22 +211,22 @@ namespace Security_Manager
                 switch (item.Program_Title)
                 {
                     case Programs.DroidManager:
-                        item.IsAllowedThroughFireWall = securityhandler.isAllowedThroughFirewall("Droid Manager") == true ? "Yes" : "No";
+                        item.IsAllowedThroughFireWall = securityhandler.isAllowedThroughFirewall("Droid Manager") ? "Yes" : "No";
                         break;
 
                         case Programs.DroidSyncManager:
-                        item.IsAllowedThroughFireWall = securityhandler.isAllowedThroughFirewall("Droid Sync Manager") == true ? "Yes" : "No";
+                        item.IsAllowedThroughFireWall = securityhandler.isAllowedThroughFirewall("Droid Sync Manager") ? "Yes" : "No";
                         break;
 
                         case Programs.MessageCenter:
                         // The firewall lookup for Message Center uses "Droid Manager Service", not
                         // the item's AppName.
-                        item.IsAllowedThroughFireWall = securityhandler.isAllowedThroughFirewall("Droid Manager Service") == true ? "Yes" : "No";
+                        item.IsAllowedThroughFireWall = securityhandler.isAllowedThroughFirewall("Droid Manager Service") ? "Yes" : "No";
                         break;
                 }
                 // Values must be exactly "Yes" or "No", since Button_Click launches only when
                 // IsInstalled equals "Yes".
-                item.IsInstalled = CheckInstalled(item.AppName) == true ? "Yes" : "No";
+                item.IsInstalled = CheckInstalled(item.AppName) ? "Yes" : "No";
             }
         }
 
